@@ -1,0 +1,8 @@
+using System;
+
+internal class PreserveAttribute : Attribute
+{
+    public PreserveAttribute()
+    {
+    }
+}

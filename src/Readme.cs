@@ -1,0 +1,21 @@
+/*
+ * Serializable asset data holding an icon, a title, a layout flag and sections made of heading,
+ * text, link text and url.
+ */
+using System;
+using UnityEngine;
+using UnityEngine.Serialization;
+
+public class Readme : ScriptableObject
+{
+    public Texture2D icon;
+    public string title;
+    public Section[] sections;
+    public bool loadedLayout;
+
+    [Serializable]
+    public class Section
+    {
+        public string heading, text, linkText, url;
+    }
+}
