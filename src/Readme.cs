@@ -4,7 +4,6 @@
  */
 using System;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 public class Readme : ScriptableObject
 {

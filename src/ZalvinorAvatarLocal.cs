@@ -11,8 +11,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
-using UnityEngine.InputSystem.XR;
 using UnityEngine.InputSystem.Controls;
 using System;
 using UniVRM10;

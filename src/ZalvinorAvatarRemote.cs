@@ -175,7 +175,7 @@ public class ZalvinorAvatarRemote : MonoBehaviour, IZalvinorAvatarBase
     private void LateUpdate()
     {
         ZalvinorAnimController.ActionDef currentAction = _animCtrl.GetAction( _animator );
-        if( (currentAction == ZalvinorAnimController.ActionDef.STAND_IDLE ) || (currentAction == ZalvinorAnimController.ActionDef.SIT ) )
+        if( (currentAction == ZalvinorAnimController.ActionDef.IDLE ) || (currentAction == ZalvinorAnimController.ActionDef.SIT ) )
         {
             if( (_animator != null) && _animator.isHuman )
             {
@@ -231,7 +231,7 @@ public class ZalvinorAvatarRemote : MonoBehaviour, IZalvinorAvatarBase
         _pitch = Mathf.Lerp(_pitch, pitch, 1f - Mathf.Exp(-_resetSpeed * Time.deltaTime));
 
         ZalvinorAnimController.ActionDef currentAction = _animCtrl.GetAction(_animator);
-        if ((currentAction == ZalvinorAnimController.ActionDef.STAND_IDLE) || (currentAction == ZalvinorAnimController.ActionDef.SIT))
+        if ((currentAction == ZalvinorAnimController.ActionDef.IDLE) || (currentAction == ZalvinorAnimController.ActionDef.SIT))
         {
             if ((_animator != null) && _animator.isHuman)
             {

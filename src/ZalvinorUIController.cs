@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.Rendering;
 using System.Threading.Tasks;
-using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 using UnityEngine.Audio;
 using Unity.Services.Vivox;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using GalriRo;
 using UnityEngine.UIElements;
-using VRM;
 
 public class ZalvinorUIViewMain : ZalvinorUIViewBase
 {

@@ -146,7 +146,7 @@ public class ZalvinorUIViewMenu : ZalvinorUIViewBase
             case 4:
                 var msgInfo = new ZalvinorUIMessage.MessageInfo { Title = "警告", Message = "一度夜にすると以降は変更できなくなります。\r\n夜に変更しますか？", ButtonCaption1="変更する", ButtonCaption2="キャンセル" };
                 var result = await _controller.MessageBoxAsync(msgInfo);
-                if(result == ZalvinorUIMessage.MessageResult.BUTTON1)
+                if(result == ZalvinorUIMessage.MessageResult.Button1)
                 {
                     _controller.SetSkyState(ZalvinorUIController.SkyState.Night, true);
                     _skyStateSelct.SetEnabled(false);

@@ -204,7 +204,7 @@ public class ZalvinorUtil
     /// <exception cref="InvalidOperationException"></exception>
     public static byte[] GetEncryptionKey()
     {
-        string base64Key = "VRM_ENCRYPTION_KEY_BASE64";
+        string base64Key = Environment.GetEnvironmentVariable("VRM_ENCRYPTION_KEY_BASE64") ?? "";
         byte[] keyBytes = Convert.FromBase64String(base64Key);
 
         if (keyBytes.Length != 32)
