@@ -138,7 +138,7 @@ public class ZalvinorItemWoods : ZalvinorItem
             transform.rotation = _firstRotation;
             yield return new WaitForSeconds(300f);
             SetVisible(true);
-            GalriRo.ZalvinorAvatarsManager.getInstance().SendFireWoodState(this, Location.ItemState.Repop);
+            GalriRo.ZalvinorAvatarsManager.getInstance().SendFireWoodState(this, DralaZo.Location.ItemState.Repop);
         }
         else
         {

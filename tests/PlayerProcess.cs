@@ -1,0 +1,79 @@
+// Test helper: starts the Player as the README does, sends it commands and reads its answers and log.
+using System.Diagnostics;
+using System.Text;
+
+public sealed class PlayerProcess : IDisposable
+{
+    readonly Process _process;
+    readonly StringBuilder _output = new();
+    public string DataFolder { get; }
+
+    public PlayerProcess(string dataFolder = null, ServerProcess server = null)
+    {
+        DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("player-").FullName;
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            StandardOutputEncoding = Encoding.UTF8,
+        };
+        if (server != null)
+        {
+            start.Environment["SSL_CERT_FILE"] = server.CertFile;
+            start.Environment["VRM_ENCRYPTION_KEY_BASE64"] = ServerProcess.Key;
+        }
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        start.ArgumentList.Add("--data");
+        start.ArgumentList.Add(DataFolder);
+        _process = Process.Start(start);
+        _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    public string Output { get { lock (_output) return _output.ToString(); } }
+
+    public void Send(string command) => _process.StandardInput.WriteLine(command);
+
+    // Waits until the output holds text (after the given position), and returns the output from there.
+    public string WaitFor(string text, int from = 0, double seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < deadline)
+        {
+            var output = Output;
+            int at = output.IndexOf(text, Math.Min(from, output.Length), StringComparison.Ordinal);
+            if (at >= 0) return output.Substring(from);
+            if (_process.HasExited) break;
+            Thread.Sleep(50);
+        }
+        throw new TimeoutException($"'{text}' not seen. Output:\n{Output.Substring(Math.Min(from, Output.Length))}");
+    }
+
+    // The answer to one `screen` command.
+    public string Screen()
+    {
+        int from = Output.Length;
+        Send("screen");
+        var text = WaitFor("== end ==", from);
+        int start = text.IndexOf("== screen ==", StringComparison.Ordinal);
+        int end = text.IndexOf("== end ==", start, StringComparison.Ordinal);
+        return text.Substring(start, end - start);
+    }
+
+    public int WaitForExit(double seconds = 20)
+    {
+        if (!_process.WaitForExit(TimeSpan.FromSeconds(seconds))) throw new TimeoutException("Player did not end");
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill(true);
+        _process.Dispose();
+    }
+}
