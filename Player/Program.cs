@@ -12,19 +12,19 @@ using UnityEngine.UIElements;
 
 public static class Program
 {
-    public const string Version = "1.0.0";
     public const int ScreenWidth = 1280, ScreenHeight = 720;
 
     public static int Main(string[] args)
     {
-        string data = Path.Combine(Path.GetTempPath(), "zalvinor-player");
+        string data = Path.Combine(Path.GetTempPath(), "zalvinor-player"), version = "1.0.0";
         for (int i = 0; i + 1 < args.Length; i++)
         {
             if (args[i] == "--data") data = args[i + 1];
+            if (args[i] == "--version") version = args[i + 1];
         }
         Directory.CreateDirectory(data);
 
-        EngineHost.Boot(Path.GetFullPath(data), Version, ScreenWidth, ScreenHeight);
+        EngineHost.Boot(Path.GetFullPath(data), version, ScreenWidth, ScreenHeight);
         EngineHost.RunRuntimeInitializers(typeof(ZalvinorUIController).Assembly);
         Scene.Build();
 
@@ -46,7 +46,7 @@ public static class Program
                 if (commands.IsCompleted) break;
                 if (commands.TryTake(out var command))
                 {
-                    waitUntil = clock.Elapsed.TotalSeconds + Run(command.Trim());
+                    waitUntil = clock.Elapsed.TotalSeconds + Run(command.TrimStart().TrimEnd('\r', '\n'));
                     continue;
                 }
             }
@@ -76,6 +76,19 @@ public static class Program
                 var nameText = arg.Split(' ', 2);
                 if (!UIHost.Set(nameText[0], nameText.Length > 1 ? nameText[1] : "")) Answer($"no field {nameText[0]}");
                 return 0;
+            case "key":
+                var field = arg.Split(' ', 2)[0];
+                if (!UIHost.KeyShiftEnter(field)) Answer($"no field {field}");
+                return 0;
+            case "mic":
+                Unity.Services.Vivox.VivoxService.SetMicrophoneEnergy(double.Parse(arg, CultureInfo.InvariantCulture));
+                return 0;
+            case "tap":
+            case "drag":
+            case "scroll":
+                var n = Array.ConvertAll(arg.Split(' ', StringSplitOptions.RemoveEmptyEntries), a => float.Parse(a, CultureInfo.InvariantCulture));
+                return parts[0] == "tap" ? PlayerInput.Tap(n[0], n[1])
+                    : parts[0] == "drag" ? PlayerInput.Drag(n[0], n[1], n[2], n[3]) : PlayerInput.Scroll(n[0]);
             case "wait":
                 return double.Parse(arg, CultureInfo.InvariantCulture);
             case "screen":

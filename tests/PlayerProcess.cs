@@ -8,7 +8,7 @@ public sealed class PlayerProcess : IDisposable
     readonly StringBuilder _output = new();
     public string DataFolder { get; }
 
-    public PlayerProcess(string dataFolder = null, ServerProcess server = null)
+    public PlayerProcess(string dataFolder = null, ServerProcess server = null, string version = null)
     {
         DataFolder = dataFolder ?? Directory.CreateTempSubdirectory("player-").FullName;
         var start = new ProcessStartInfo("dotnet")
@@ -27,6 +27,11 @@ public sealed class PlayerProcess : IDisposable
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
         start.ArgumentList.Add("--data");
         start.ArgumentList.Add(DataFolder);
+        if (version != null)
+        {
+            start.ArgumentList.Add("--version");
+            start.ArgumentList.Add(version);
+        }
         _process = Process.Start(start);
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
         _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
@@ -62,6 +67,37 @@ public sealed class PlayerProcess : IDisposable
         int start = text.IndexOf("== screen ==", StringComparison.Ordinal);
         int end = text.IndexOf("== end ==", start, StringComparison.Ordinal);
         return text.Substring(start, end - start);
+    }
+
+    // Polls `screen` until it shows text; returns that screen.
+    public string WaitForScreen(string text, double seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        string screen;
+        while (!(screen = Screen()).Contains(text))
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"'{text}' not shown. Screen:\n{screen}\nOutput:\n{Output}");
+            Thread.Sleep(200);
+        }
+        return screen;
+    }
+
+    // Chooses the server stand-in and connects to it; returns the main screen.
+    public string Connect()
+    {
+        Send("set Server https://localhost:7114");
+        Send("click StartButton");
+        return WaitForScreen("MainUI(Clone)");
+    }
+
+    public static void WaitUntil(Func<bool> condition, double seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("condition not met");
+            Thread.Sleep(100);
+        }
     }
 
     public int WaitForExit(double seconds = 20)

@@ -1,5 +1,6 @@
 // Stand-in for Unity's NavMesh, NavMeshData, NavMeshDataInstance, NavMeshHit and NavMeshBuilder (UnityEngine.AI),
-// written for this project. The NavMesh data added are kept; baking and queries belong to a later issue.
+// written for this project. Nothing is voxelized: a NavMeshData's walkable area is the bounds it was last baked
+// in, and a query finds the nearest point of the added data's areas.
 using System;
 using System.Collections.Generic;
 
@@ -7,6 +8,8 @@ namespace UnityEngine.AI
 {
     public class NavMeshData : Object
     {
+        // The baked area; none before the first bake.
+        internal Bounds? area;
     }
 
     public struct NavMeshDataInstance
@@ -38,17 +41,40 @@ namespace UnityEngine.AI
             return Array.IndexOf(areaNames, areaName);
         }
 
+        // The nearest point of the baked areas within maxDistance of the source.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            throw new NotSupportedException();
+            hit = default;
+            float best = float.PositiveInfinity;
+            foreach (NavMeshData d in data)
+            {
+                if (d.area is not Bounds b)
+                {
+                    continue;
+                }
+                Vector3 min = b.min, max = b.max;
+                var point = new Vector3(Mathf.Clamp(sourcePosition.x, min.x, max.x), Mathf.Clamp(sourcePosition.y, min.y, max.y),
+                    Mathf.Clamp(sourcePosition.z, min.z, max.z));
+                float distance = Vector3.Distance(point, sourcePosition);
+                if (distance <= maxDistance && distance < best)
+                {
+                    best = distance;
+                    hit.position = point;
+                }
+            }
+            return best <= maxDistance;
         }
     }
 
     public static class NavMeshBuilder
     {
+        // Bakes the data's area: the bounds given (the sources are collected but carry no geometry here).
         public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
         {
-            throw new NotSupportedException();
+            data.area = localBounds;
+            var operation = new AsyncOperation();
+            operation.Complete();
+            return operation;
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for MagicOnion's StreamingHubClientBase and StreamingHubClientOptions (MagicOnion.Client), the base of
 // generated hub clients, written for this project.
 //
-// Framing: a hub is one duplex gRPC call; each gRPC message is one frame, a MessagePack array whose first
+// Framing: a hub is one duplex gRPC call, method "{service}/Connect" with raw byte messages; each gRPC message is one frame, a MessagePack array whose first
 // item says what it is; a payload is the call's argument or result serialized on its own (a multi-argument
 // call's DynamicArgumentTuple), carried as MessagePack bin:
 //   [0, messageId, methodId, payload]  request awaiting an answer   (client -> server)
@@ -45,6 +45,11 @@ namespace MagicOnion.Client
         readonly IMagicOnionSerializer serializer;
         readonly ConcurrentDictionary<int, (object TaskSource, Action<Exception> Fail)> responseFutures = new();
         readonly TaskCompletionSource disconnected = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        readonly SemaphoreSlim writeLock = new(1, 1);
+        static readonly Marshaller<byte[]> BytesMarshaller = Marshallers.Create(b => b, b => b);
+        SynchronizationContext context;
+        AsyncDuplexStreamingCall<byte[], byte[]> call;
+        Task reading;
         int lastMessageId;
 
         protected readonly TReceiver receiver;
@@ -58,16 +63,62 @@ namespace MagicOnion.Client
             serializer = options.SerializerProvider.Create(MethodType.DuplexStreaming, null);
         }
 
-        // Opens the hub's duplex call and starts reading frames: the transport is a later issue.
-        internal Task ConnectAsync(CancellationToken cancellationToken)
+        // Opens the hub's duplex call, waits for the server's headers and starts reading frames; what is read
+        // is handed over on the context captured here (the engine's main thread), in order.
+        internal async Task ConnectAsync(CancellationToken cancellationToken)
         {
-            throw new NotSupportedException();
+            context = SynchronizationContext.Current;
+            var method = new Method<byte[], byte[]>(MethodType.DuplexStreaming, serviceName, "Connect", BytesMarshaller, BytesMarshaller);
+            call = callInvoker.AsyncDuplexStreamingCall(method, options.Host, options.CallOptions);
+            using (cancellationToken.Register(call.Dispose))
+            {
+                await call.ResponseHeadersAsync;
+            }
+            reading = Task.Run(ReadFramesAsync);
         }
 
-        // Sends one frame on the duplex call: the transport is a later issue.
-        Task WriteFrameAsync(byte[] frame)
+        async Task ReadFramesAsync()
         {
-            throw new NotSupportedException();
+            Exception reason = null;
+            try
+            {
+                while (await call.ResponseStream.MoveNext(CancellationToken.None))
+                {
+                    var frame = call.ResponseStream.Current;
+                    Post(() => ConsumeFrame(frame));
+                }
+            }
+            catch (Exception e)
+            {
+                reason = e;
+            }
+            Post(() => OnDisconnected(reason ?? new RpcException(new Status(StatusCode.Unavailable, "The hub's call ended."))));
+        }
+
+        void Post(Action action)
+        {
+            if (context == null)
+            {
+                action();
+            }
+            else
+            {
+                context.Post(_ => action(), null);
+            }
+        }
+
+        // Sends one frame on the duplex call, one write at a time.
+        async Task WriteFrameAsync(byte[] frame)
+        {
+            await writeLock.WaitAsync();
+            try
+            {
+                await call.RequestStream.WriteAsync(frame);
+            }
+            finally
+            {
+                writeLock.Release();
+            }
         }
 
         protected abstract void OnBroadcastEvent(int methodId, ReadOnlyMemory<byte> data);
@@ -123,10 +174,27 @@ namespace MagicOnion.Client
             return disconnected.Task;
         }
 
-        public Task DisposeAsync()
+        // Ends the call: the request stream completes, the server closes its side, then the call is released.
+        public async Task DisposeAsync()
         {
-            OnDisconnected(new ObjectDisposedException(serviceName));
-            return Task.CompletedTask;
+            try
+            {
+                await writeLock.WaitAsync();
+                try
+                {
+                    await call.RequestStream.CompleteAsync();
+                }
+                finally
+                {
+                    writeLock.Release();
+                }
+                await reading;
+            }
+            catch (Exception)
+            {
+                // the call had already ended
+            }
+            call.Dispose();
         }
 
         // Hands one frame read from the call to the generated client.

@@ -50,6 +50,8 @@ app.Use(async (context, next) =>
     await next(context);
 });
 new WebApi(version, avatarDir, grid).Map(app);
+new LocationHub().Map(app);
+new VivoxTokenApi().Map(app);
 
 await app.StartAsync();
 Console.WriteLine("Server listening on https://localhost:7114");

@@ -72,7 +72,7 @@ namespace Server
             {
                 return Results.File(Path.Combine(_avatarDir, file), "application/octet-stream");
             }
-            // MyAvatar_{loginId}.dat: the folder's first avatar, encrypted for that user
+            // MyAvatar_{loginId}.dat: the folder's MyAvatar.vrm, encrypted for that user
             var match = Regex.Match(file, @"^MyAvatar_(.+)\.dat$");
             if (!match.Success || !_logins.ContainsKey(match.Groups[1].Value))
             {
@@ -91,12 +91,12 @@ namespace Server
             {
                 return Results.Problem("VRM_ENCRYPTION_KEY_BASE64 must hold a base64 32-byte key");
             }
-            var files = AvatarFiles();
-            if (files.Count == 0)
+            var mine = Path.Combine(_avatarDir, "MyAvatar.vrm");
+            if (!File.Exists(mine))
             {
                 return Results.NotFound();
             }
-            return Results.File(Encrypt(File.ReadAllBytes(Path.Combine(_avatarDir, files[0])), key), "application/octet-stream");
+            return Results.File(Encrypt(File.ReadAllBytes(mine), key), "application/octet-stream");
         }
 
         // AES-256-GCM laid out as the client's ZalvinorUtil.Decrypt reads it: nonce(12) | ciphertext | tag(16)

@@ -1,5 +1,6 @@
 // Stand-in only (no Unity counterpart): the user's side of the UI Toolkit stand-in, for the Player. It clicks,
 // types and describes what the enabled UIDocuments show, documents drawn on top first.
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -96,7 +97,11 @@ namespace UnityEngine.UIElements
             var texture = e.style.backgroundImage.value.texture;
             if (texture != null)
             {
-                line.Append($" bg={texture.name} {texture.width}x{texture.height}");
+                // A texture loaded from a file has no name: a short hash of its pixels tells which it is.
+                string id = string.IsNullOrEmpty(texture.name)
+                    ? "#" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(texture.GetRawTextureData()), 0, 4)
+                    : texture.name;
+                line.Append($" bg={id} {texture.width}x{texture.height}");
             }
             if (!e.enabledInHierarchy)
             {

@@ -96,11 +96,12 @@ namespace UnityEngine
                 }
             }
             CallStarted(all, "Update");
-            // Animation: no clips play here; scripts beside a playing Animator get OnAnimatorMove.
+            // Animation: each playing Animator steps its states, then the scripts beside it get OnAnimatorMove.
             foreach (Component c in all)
             {
                 if (c is Animator animator && Runs(animator) && animator.runtimeAnimatorController != null)
                 {
+                    animator.Tick(deltaTime);
                     CallStarted(animator.gameObject._components.ToArray(), "OnAnimatorMove");
                 }
             }

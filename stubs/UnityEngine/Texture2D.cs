@@ -48,6 +48,18 @@ namespace UnityEngine
             return true;
         }
 
+        // The pixels as RGBA bytes in Unity's order: rows from the bottom.
+        public byte[] GetRawTextureData()
+        {
+            var data = new byte[_pixels.Length];
+            int row = width * 4;
+            for (int y = 0; y < height; y++)
+            {
+                Buffer.BlockCopy(_pixels, y * row, data, (height - 1 - y) * row, row);
+            }
+            return data;
+        }
+
         public byte[] EncodeToPNG()
         {
             using var stream = new MemoryStream();

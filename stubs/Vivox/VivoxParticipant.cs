@@ -5,12 +5,14 @@ namespace Unity.Services.Vivox
 {
     public sealed class VivoxParticipant
     {
+        bool speechDetected;
+
         public string PlayerId { get; }
         public string ChannelName { get; }
         public bool IsSelf { get; }
         public bool IsInAudio { get; internal set; }
         // Energy of the participant's voice, 0 to 1.
-        public double AudioEnergy { get; internal set; }
+        public double AudioEnergy { get; private set; }
 
         public event Action ParticipantAudioEnergyChanged;
         public event Action ParticipantSpeechDetected;
@@ -20,6 +22,22 @@ namespace Unity.Services.Vivox
             PlayerId = playerId;
             ChannelName = channelName;
             IsSelf = isSelf;
+        }
+
+        // Raises the energy event on a change, and the speech event when speaking starts or stops.
+        internal void SetAudioEnergy(double energy)
+        {
+            if (energy == AudioEnergy)
+            {
+                return;
+            }
+            AudioEnergy = energy;
+            ParticipantAudioEnergyChanged?.Invoke();
+            if (energy > 0 != speechDetected)
+            {
+                speechDetected = energy > 0;
+                ParticipantSpeechDetected?.Invoke();
+            }
         }
     }
 }
