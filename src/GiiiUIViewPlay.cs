@@ -230,7 +230,6 @@ public class GiiiUIViewPlay : ZalvinorUIViewBase
     {
         ZalvinorUI.getInstance().SetFontSize(fontSize);
         _layerNameLabel.style.fontSize = fontSize - 2;
-        _layerNameLabel.text = "位相名：" + ZalvinorAvatarsManager.getInstance().GetRoomName();
         _fontSize = fontSize;
         _messageField.style.fontSize = fontSize;
 

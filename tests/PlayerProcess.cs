@@ -69,12 +69,12 @@ public sealed class PlayerProcess : IDisposable
         return text.Substring(start, end - start);
     }
 
-    // Polls `screen` until it shows text; returns that screen.
-    public string WaitForScreen(string text, double seconds = 30)
+    // Polls `screen` until it shows text (or matches the pattern); returns that screen.
+    public string WaitForScreen(string text, double seconds = 30, bool pattern = false)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         string screen;
-        while (!(screen = Screen()).Contains(text))
+        while (!(pattern ? System.Text.RegularExpressions.Regex.IsMatch(screen = Screen(), text) : (screen = Screen()).Contains(text)))
         {
             if (DateTime.UtcNow > deadline) throw new TimeoutException($"'{text}' not shown. Screen:\n{screen}\nOutput:\n{Output}");
             Thread.Sleep(200);
@@ -88,6 +88,16 @@ public sealed class PlayerProcess : IDisposable
         Send("set Server https://localhost:7114");
         Send("click StartButton");
         return WaitForScreen("MainUI(Clone)");
+    }
+
+    // Connects, then enters the room with the first avatar of the list; returns the play screen.
+    public string EnterRoom(string name, string room)
+    {
+        Connect();
+        Send("set NameField " + name);
+        Send("set RoomField " + room);
+        Send("click StartButton");
+        return WaitForScreen($"位相名：{room} / ", 60);
     }
 
     public static void WaitUntil(Func<bool> condition, double seconds = 30)
@@ -107,8 +117,12 @@ public sealed class PlayerProcess : IDisposable
         return _process.ExitCode;
     }
 
+    bool _disposed;
+
     public void Dispose()
     {
+        if (_disposed) return;
+        _disposed = true;
         if (!_process.HasExited) _process.Kill(true);
         _process.Dispose();
     }

@@ -107,13 +107,13 @@ namespace MagicOnion.Client
             }
         }
 
-        // Sends one frame on the duplex call, one write at a time.
+        // Sends one frame on the duplex call, one write at a time, off the main thread's once-a-frame turns.
         async Task WriteFrameAsync(byte[] frame)
         {
-            await writeLock.WaitAsync();
+            await writeLock.WaitAsync().ConfigureAwait(false);
             try
             {
-                await call.RequestStream.WriteAsync(frame);
+                await call.RequestStream.WriteAsync(frame).ConfigureAwait(false);
             }
             finally
             {

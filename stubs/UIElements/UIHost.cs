@@ -103,6 +103,7 @@ namespace UnityEngine.UIElements
                     : texture.name;
                 line.Append($" bg={id} {texture.width}x{texture.height}");
             }
+            AppendStyles(e.style, line);
             if (!e.enabledInHierarchy)
             {
                 line.Append(" [disabled]");
@@ -112,6 +113,18 @@ namespace UnityEngine.UIElements
             {
                 Describe(child, depth + 1, lines);
             }
+        }
+
+        // The inline styles the scripts set that change what a user sees: colour, font and button size, fading, the mic meter's shift.
+        private static void AppendStyles(IStyle style, StringBuilder line)
+        {
+            var inv = CultureInfo.InvariantCulture;
+            var c = style.color.value;
+            if (c.a > 0) line.Append($" color=#{(int)(c.r * 255):X2}{(int)(c.g * 255):X2}{(int)(c.b * 255):X2}");
+            if (style.fontSize.keyword != StyleKeyword.Null) line.Append(" font=").Append(style.fontSize.value.value.ToString(inv));
+            if (style.width.keyword != StyleKeyword.Null) line.Append(" width=").Append(style.width.value.value.ToString(inv));
+            if (style.opacity.value > 0 && style.opacity.value < 1) line.Append(" opacity=").Append(style.opacity.value.ToString("F2", inv));
+            if (style.translate.value.y.unit == LengthUnit.Percent) line.Append(" translate-y=").Append(style.translate.value.y.value.ToString("F0", inv)).Append('%');
         }
 
         private static bool Shown(VisualElement e) => e.style.display != DisplayStyle.None && e.visible;

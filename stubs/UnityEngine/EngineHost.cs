@@ -95,6 +95,10 @@ namespace UnityEngine
                     Call(c, "Start");
                 }
             }
+            foreach (Rigidbody body in Live<Rigidbody>())
+            {
+                body.Step(deltaTime);
+            }
             CallStarted(all, "Update");
             // Animation: each playing Animator steps its states, then the scripts beside it get OnAnimatorMove.
             foreach (Component c in all)

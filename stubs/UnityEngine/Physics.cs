@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEngine.Physics, Collider, BoxCollider, CapsuleCollider, Rigidbody, RaycastHit,
-// QueryTriggerInteraction and LayerMask (engine core), written for this project. No simulation runs; casts
-// test the enabled colliders' world bounds.
+// QueryTriggerInteraction and LayerMask (engine core), written for this project. Casts test the enabled
+// colliders' world bounds; the only simulation is a falling Rigidbody.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -129,11 +129,33 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         [SerializeField] bool _useGravity = true;
+        float _fallSpeed;
 
         public bool useGravity
         {
             get => _useGravity;
             set => _useGravity = value;
+        }
+
+        // The engine's physics step: with gravity, the body's enabled collider falls until it rests on the
+        // collider below it (no bouncing, turning or sliding).
+        internal void Step(float deltaTime)
+        {
+            var collider = GetComponent<Collider>();
+            if (!_useGravity || collider == null || !collider.enabled)
+            {
+                _fallSpeed = 0f;
+                return;
+            }
+            _fallSpeed += 9.81f * deltaTime;
+            float drop = _fallSpeed * deltaTime;
+            Bounds b = collider.bounds;
+            if (Physics.Raycast(b.center, Vector3.down, out RaycastHit hit, b.extents.y + drop) && hit.distance - b.extents.y <= drop)
+            {
+                drop = MathF.Max(0f, hit.distance - b.extents.y);
+                _fallSpeed = 0f;
+            }
+            transform.position += Vector3.down * drop;
         }
     }
 

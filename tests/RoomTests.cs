@@ -1,0 +1,167 @@
+// Jobs of entering a room: avatars, other players, chat, head light, voice chat and leaving.
+using System.Text.RegularExpressions;
+
+[Collection("game")]
+public class RoomTests(ServerProcess server)
+{
+    [Fact]
+    public void EnterBuildsTheAvatarAndJoinsVoiceMuted()
+    {
+        using var player = new PlayerProcess(server: server);
+        var screen = player.EnterRoom("Alice", "Meadow");
+        Assert.Contains("位相名：Meadow / 1人", screen);
+        Assert.Contains("avatar Alice local (0.00, 0.00, 0.00)", screen);
+        Assert.Matches("NameTagContainer\n +Label \"Alice\"", screen);
+        Assert.Contains("camera: FpsCamera", screen);
+        screen = player.WaitForScreen("2D self");
+        Assert.Matches("voice: logged in as \\S+, muted yes.*_3D 3D self.*_2D 2D self", screen);
+    }
+
+    [Fact]
+    public void PlayersInOneRoomSeeEachOtherAndNoOneElse()
+    {
+        using var alice = new PlayerProcess(server: server);
+        using var bob = new PlayerProcess(server: server);
+        using var carol = new PlayerProcess(server: server);
+        alice.EnterRoom("Alice", "Lake");
+        bob.EnterRoom("Bob", "Lake");
+        carol.EnterRoom("Carol", "Hill");
+        Assert.Contains("avatar Bob remote", alice.WaitForScreen("位相名：Lake / 2人"));
+        var screen = bob.WaitForScreen("avatar Alice remote");
+        Assert.Contains("位相名：Lake / 2人", screen);
+        Assert.Matches("NameTagContainer(\n +Label \"(Alice|Bob)\"[^\n]*){2}", screen);
+        Assert.DoesNotContain("Carol", screen);
+        Assert.Contains("位相名：Hill / 1人", carol.Screen());
+        alice.Send("click LayerName");
+        screen = alice.WaitForScreen("AvatarListUI(Clone)");
+        Assert.Matches("bg=#\\w+ 16x16[^\n]*\n +Label \"Alice\"", screen);
+        Assert.Matches("bg=#\\w+ 16x16[^\n]*\n +Label \"Bob\"", screen);
+        alice.Send("click CloseButton");
+        alice.Send("wait 0.5");
+        Assert.DoesNotContain("AvatarListUI", alice.Screen());
+    }
+
+    [Fact]
+    public void ChatShowsUnderTheSendersNameInBothLogs()
+    {
+        using var alice = new PlayerProcess(server: server);
+        using var bob = new PlayerProcess(server: server);
+        alice.EnterRoom("Alice", "Chat");
+        bob.EnterRoom("Bob", "Chat");
+        alice.WaitForScreen("2人");
+        alice.Send("set MessageField hello bob");
+        alice.Send("click SendButton");
+        bob.Send("set MessageField  ");
+        bob.Send("click SendButton");
+        bob.Send("set MessageField hi alice");
+        bob.Send("key MessageField shift+enter");
+        const string own = "color=#00FFFF", other = "color=#FFEB04";
+        var screen = alice.WaitForScreen("\"hi alice\"");
+        Assert.Contains($"Label \"Alice\" {own}", screen);
+        Assert.Contains($"Label \"Bob\" {other}", screen);
+        screen = bob.WaitForScreen("\"hello bob\"");
+        Assert.Contains($"Label \"Alice\" {other}", screen);
+        Assert.Contains($"Label \"Bob\" {own}", screen);
+        Assert.Equal(2, Regex.Matches(screen, "Label \"(Alice|Bob)\" color=#(00FFFF|FFEB04)").Count);
+        Assert.Contains("\"hello bob\"", bob.WaitForScreen("opacity=0.9", 25));
+    }
+
+    [Fact]
+    public void ChatLogKeepsTheNewestTwenty()
+    {
+        using var player = new PlayerProcess(server: server);
+        player.EnterRoom("Alice", "Talk");
+        for (int i = 1; i <= 21; i++)
+        {
+            player.Send($"set MessageField line {i}");
+            player.Send("click SendButton");
+        }
+        var screen = player.WaitForScreen("\"line 21\"");
+        Assert.DoesNotContain("\"line 1\"", screen);
+        Assert.Contains("\"line 2\"", screen);
+        Assert.Equal(20, Regex.Matches(screen, "Label \"Alice\" color=#00FFFF").Count);
+    }
+
+    [Fact]
+    public void ChatCommandsChangeFontAndFlameAndAreNotSent()
+    {
+        using var alice = new PlayerProcess(server: server);
+        using var bob = new PlayerProcess(server: server);
+        alice.EnterRoom("Alice", "Fire");
+        bob.EnterRoom("Bob", "Fire");
+        alice.WaitForScreen("2人");
+        alice.Send("set MessageField cmd> set fontsize 30");
+        alice.Send("click SendButton");
+        alice.Send("set MessageField cmd> set flamesize 0.4");
+        alice.Send("click SendButton");
+        var screen = alice.WaitForScreen("NameTagContainer\n +Label \"\\w+\" color=#FFFFFF font=27", pattern: true);
+        Assert.Contains("TextField MessageField font=30", screen);
+        Assert.Contains("Button SendButton width=76", screen);
+        Assert.Matches("bonfire: flame 0\\.(4000|39\\d\\d)", screen);
+        Assert.Matches("bonfire: flame 0\\.(4000|39\\d\\d)", bob.WaitForScreen("bonfire: flame 0.39"));
+        Assert.DoesNotContain("cmd>", alice.Screen() + bob.Screen());
+    }
+
+    [Fact]
+    public void HeadLightCyclesOffWarmWhiteOffForBoth()
+    {
+        using var alice = new PlayerProcess(server: server);
+        using var bob = new PlayerProcess(server: server);
+        alice.EnterRoom("Alice", "Night");
+        bob.EnterRoom("Bob", "Night");
+        alice.WaitForScreen("2人");
+        foreach (var light in new[] { "#FFCC99", "#FFFFFF", "off" })
+        {
+            alice.Send("click LightButton");
+            alice.WaitForScreen($"avatar Alice local [^\n]* head light {light}\n", pattern: true);
+            bob.WaitForScreen($"avatar Alice remote [^\n]* head light {light}\n", pattern: true);
+        }
+    }
+
+    [Fact]
+    public void MicButtonCyclesNearWorldMutedAndTheMeterFollowsTheMic()
+    {
+        using var player = new PlayerProcess(server: server);
+        player.EnterRoom("Alice", "Voice");
+        player.WaitForScreen("2D self");
+        player.Send("click MicButton");
+        Assert.Matches("muted no.*transmitting \\S+_3D;", player.WaitForScreen("bg=icon_mic_near"));
+        player.Send("mic 0.6");
+        Assert.Contains("3D self energy 0.6", player.WaitForScreen("MicLevel translate-y=25%"));
+        player.Send("mic 0");
+        player.WaitForScreen("MicLevel translate-y=100%");
+        player.Send("click MicButton");
+        Assert.Matches("muted no.*transmitting \\S+_2D;", player.WaitForScreen("bg=icon_mic_world"));
+        player.Send("click MicButton");
+        Assert.Contains("muted yes", player.WaitForScreen("bg=icon_mic_off"));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void LeavingIsSeenByTheOther(bool byMenu)
+    {
+        using var alice = new PlayerProcess(server: server);
+        using var bob = new PlayerProcess(server: server);
+        alice.EnterRoom("Alice", byMenu ? "Exit" : "Kill");
+        bob.EnterRoom("Bob", byMenu ? "Exit" : "Kill");
+        bob.WaitForScreen("avatar Alice remote");
+        if (byMenu)
+        {
+            alice.Send("click CfgButton");
+            alice.Send("click ExitButton");
+            alice.WaitForScreen("TopUI(Clone)");
+            alice.Send("wait 1");
+            var screen = alice.Screen();
+            Assert.DoesNotContain("avatar ", screen);
+            Assert.Matches("voice: .*transmitting $", screen.Split('\n').First(l => l.StartsWith("voice:")));
+        }
+        else
+        {
+            alice.Dispose();
+        }
+        var seen = bob.WaitForScreen("/ 1人");
+        Assert.DoesNotContain("avatar Alice", seen);
+        Assert.DoesNotContain("Label \"Alice\"", seen);
+    }
+}
