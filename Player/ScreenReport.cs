@@ -44,7 +44,7 @@ public static class ScreenReport
             var state = ZalvinorStateManager.getInstance(animator);
             var action = avatar is ZalvinorAvatarLocal l ? (local = l).GetAction() : ((ZalvinorAvatarRemote)avatar).GetAnimController().GetAction(animator);
             text.AppendLine($"avatar {avatar.GetPlayerName()} {(avatar.IsLocalPlayer() ? "local" : "remote")} {P(mono.transform.position)} " +
-                $"yaw {mono.transform.eulerAngles.y:F0} {action} anim {animator.stateName ?? "none"}" +
+                $"yaw {mono.transform.eulerAngles.y:F0} head {Look(animator, mono.transform)} {action} anim {animator.stateName ?? "none"}" +
                 $"{(state.Drinking ? " drinking" : "")}{(state.HoldingItem ? " holding" : "")} head light {HeadLight(mono)}");
         }
         var touch = roots.FirstOrDefault(o => o.name == "TouchEffect(Clone)" && o.activeSelf);
@@ -72,6 +72,13 @@ public static class ScreenReport
         var jeep = roots.Select(o => o.GetComponent<JEEP>()).FirstOrDefault(j => j != null);
         var panel = jeep?.transform.Find("FrontPanel");
         if (panel != null) text.AppendLine($"jeep: front panel {A(panel.localEulerAngles)}");
+    }
+
+    // Where the head looks relative to the body: pitch (down positive) and yaw, in degrees.
+    static string Look(Animator animator, Transform body)
+    {
+        var e = (Quaternion.Inverse(body.rotation) * animator.GetBoneTransform(HumanBodyBones.Head).rotation).eulerAngles;
+        return $"{Mathf.DeltaAngle(0f, e.x):F0} {Mathf.DeltaAngle(0f, e.y):F0}";
     }
 
     static string HeadLight(MonoBehaviour avatar)

@@ -54,6 +54,7 @@ public class ConnectTests(ServerProcess server)
         player.Connect();
         player.Send("set NameField " + name);
         player.Send("set RoomField " + room);
+        int from = server.Output.Length;
         player.Send("click StartButton");
         Assert.Contains(warning, player.WaitForScreen("MessageUI(Clone)"));
         player.Send("click Button1");
@@ -61,7 +62,7 @@ public class ConnectTests(ServerProcess server)
         var screen = player.Screen();
         Assert.Contains("MainUI(Clone)", screen);
         Assert.DoesNotContain("MessageUI", screen);
-        Assert.DoesNotContain("hub JoinAsync", server.Output);
+        Assert.DoesNotContain("hub JoinAsync", server.Output.Substring(from));
         Assert.False(File.Exists(Path.Combine(player.DataFolder, "user_settings.json")));
     }
 

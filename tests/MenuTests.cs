@@ -1,4 +1,5 @@
 // Jobs of the play screen's menu: quality, sky, night, volumes, closing; the debug view and translucent lighting.
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 [Collection("game")]
@@ -7,10 +8,12 @@ public class MenuTests(ServerProcess server)
     const string High = "quality: 60 fps, render scale 1, MSAA 8, sun shadows Hard";
     const string Low = "quality: 30 fps, render scale 0.7, MSAA 1, sun shadows None";
 
-    PlayerProcess InRoomWithMenu(string name, string room, string data = null)
+    PlayerProcess InRoomWithMenu(string name, string room)
     {
-        var player = new PlayerProcess(data, server);
+        var player = new PlayerProcess(server: server);
         player.EnterRoom(name, room);
+        // The play screen is ready once voice has joined and the mic button is enabled; a menu opened before is hidden again.
+        PlayerProcess.WaitUntil(() => Regex.IsMatch(player.Screen(), @"Button MicButton[^\[\n]*\n"));
         player.Send("click CfgButton");
         player.WaitForScreen("MenuUI(Clone)");
         return player;
@@ -72,6 +75,7 @@ public class MenuTests(ServerProcess server)
         a.Send("set SkyStateSelect 夜");
         a.WaitForScreen("一度夜にすると以降は変更できなくなります。");
         a.Send("click Button2");
+        a.Send("wait 0.3");
         var screen = a.WaitForScreen("DropdownField SkyStateSelect \"昼\"");
         Assert.DoesNotContain("MessageUI", screen);
         Assert.Contains("sky: noonSkybox", screen);
@@ -114,7 +118,7 @@ public class MenuTests(ServerProcess server)
         using var player = InRoomWithMenu("T", "MenuTap");
         player.Send("tap 640 300");
         player.Send("wait 1.5");
-        Assert.Contains("avatar T local (0.00, 0.00, 0.00) yaw 0 IDLE", player.Screen());
+        Assert.Contains("avatar T local (0.00, 0.00, 0.00)", player.Screen());
         player.Send("click CloseButton");
         player.Send("wait 0.5");
         Assert.DoesNotContain("MenuUI", player.WaitForScreen("Button CfgButton"));

@@ -97,7 +97,9 @@ public sealed class PlayerProcess : IDisposable
         Send("set NameField " + name);
         Send("set RoomField " + room);
         Send("click StartButton");
-        return WaitForScreen($"位相名：{room} / ", 60);
+        WaitForScreen($"位相名：{room} / ", 60);
+        // The play screen is ready once its voice join has enabled the mic button.
+        return WaitForScreen("Button MicButton(?![^\n]*disabled)", 30, pattern: true);
     }
 
     public static void WaitUntil(Func<bool> condition, double seconds = 30)
