@@ -78,7 +78,7 @@ public static class ScreenReport
     static string Look(Animator animator, Transform body)
     {
         var e = (Quaternion.Inverse(body.rotation) * animator.GetBoneTransform(HumanBodyBones.Head).rotation).eulerAngles;
-        return $"{Mathf.DeltaAngle(0f, e.x):F0} {Mathf.DeltaAngle(0f, e.y):F0}";
+        return $"{Mathf.RoundToInt(Mathf.DeltaAngle(0f, e.x))} {Mathf.RoundToInt(Mathf.DeltaAngle(0f, e.y))}";
     }
 
     static string HeadLight(MonoBehaviour avatar)
