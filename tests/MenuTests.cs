@@ -1,5 +1,4 @@
 // Jobs of the play screen's menu: quality, sky, night, volumes, closing; the debug view and translucent lighting.
-using System.Text.RegularExpressions;
 using UnityEngine;
 
 [Collection("game")]
@@ -11,9 +10,8 @@ public class MenuTests(ServerProcess server)
     PlayerProcess InRoomWithMenu(string name, string room)
     {
         var player = new PlayerProcess(server: server);
+        // EnterRoom waits for the play screen to be ready: a menu opened before is hidden again.
         player.EnterRoom(name, room);
-        // The play screen is ready once voice has joined and the mic button is enabled; a menu opened before is hidden again.
-        PlayerProcess.WaitUntil(() => Regex.IsMatch(player.Screen(), @"Button MicButton[^\[\n]*\n"));
         player.Send("click CfgButton");
         player.WaitForScreen("MenuUI(Clone)");
         return player;

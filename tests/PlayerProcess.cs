@@ -102,6 +102,19 @@ public sealed class PlayerProcess : IDisposable
         return WaitForScreen("Button MicButton(?![^\n]*disabled)", 30, pattern: true);
     }
 
+    // Enters the players, each under its name, into one room at once and waits until each sees all the others;
+    // returns each one's screen once it shows the room's count.
+    public static string[] EnterRoom(string room, params (PlayerProcess player, string name)[] entries)
+    {
+        Parallel.ForEach(entries, e => e.player.EnterRoom(e.name, room));
+        return entries.Select(e =>
+        {
+            var screen = e.player.WaitForScreen($"/ {entries.Length}人");
+            foreach (var other in entries.Where(o => o.name != e.name)) e.player.WaitForScreen($"avatar {other.name} remote");
+            return screen;
+        }).ToArray();
+    }
+
     public static void WaitUntil(Func<bool> condition, double seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);

@@ -46,9 +46,7 @@ public class RoomTests(ServerProcess server)
     {
         using var alice = new PlayerProcess(server: server);
         using var bob = new PlayerProcess(server: server);
-        alice.EnterRoom("Alice", "Chat");
-        bob.EnterRoom("Bob", "Chat");
-        alice.WaitForScreen("2人");
+        PlayerProcess.EnterRoom("Chat", (alice, "Alice"), (bob, "Bob"));
         alice.Send("set MessageField hello bob");
         alice.Send("click SendButton");
         bob.Send("set MessageField  ");
@@ -87,9 +85,7 @@ public class RoomTests(ServerProcess server)
     {
         using var alice = new PlayerProcess(server: server);
         using var bob = new PlayerProcess(server: server);
-        alice.EnterRoom("Alice", "Fire");
-        bob.EnterRoom("Bob", "Fire");
-        alice.WaitForScreen("2人");
+        PlayerProcess.EnterRoom("Fire", (alice, "Alice"), (bob, "Bob"));
         alice.Send("set MessageField cmd> set fontsize 30");
         alice.Send("click SendButton");
         alice.Send("set MessageField cmd> set flamesize 0.4");
@@ -107,9 +103,7 @@ public class RoomTests(ServerProcess server)
     {
         using var alice = new PlayerProcess(server: server);
         using var bob = new PlayerProcess(server: server);
-        alice.EnterRoom("Alice", "Night");
-        bob.EnterRoom("Bob", "Night");
-        alice.WaitForScreen("2人");
+        PlayerProcess.EnterRoom("Night", (alice, "Alice"), (bob, "Bob"));
         foreach (var light in new[] { "#FFCC99", "#FFFFFF", "off" })
         {
             alice.Send("click LightButton");
@@ -143,9 +137,7 @@ public class RoomTests(ServerProcess server)
     {
         using var alice = new PlayerProcess(server: server);
         using var bob = new PlayerProcess(server: server);
-        alice.EnterRoom("Alice", byMenu ? "Exit" : "Kill");
-        bob.EnterRoom("Bob", byMenu ? "Exit" : "Kill");
-        bob.WaitForScreen("avatar Alice remote");
+        PlayerProcess.EnterRoom(byMenu ? "Exit" : "Kill", (alice, "Alice"), (bob, "Bob"));
         if (byMenu)
         {
             alice.Send("click CfgButton");

@@ -11,12 +11,9 @@ public class WorldTests(ServerProcess server)
     static void Enter(string room, params PlayerProcess[] players)
     {
         string[] names = { "Ann", "Bob" };
-        Parallel.For(0, players.Length, i => players[i].EnterRoom(names[i], room));
-        for (int i = 0; i < players.Length; i++)
+        foreach (var screen in PlayerProcess.EnterRoom(room, players.Select((p, i) => (p, names[i])).ToArray()))
         {
-            var screen = players[i].WaitForScreen($"/ {players.Length}人");
             Assert.Contains("camera: FpsCamera (0.00, 1.55, 0.08) 0 0 0", screen);
-            foreach (var other in names.Take(players.Length).Where(n => n != names[i])) players[i].WaitForScreen($"avatar {other} remote");
         }
     }
 
