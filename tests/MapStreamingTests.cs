@@ -30,9 +30,10 @@ public class MapStreamingTests
             Assert.Contains("map/chunk_-1_-1", Chunks());
 
             player.position = new Vector3(150f, 0f, 20f);
-            RunUntil(() => Chunks().Contains("map/chunk_2_1") && !Chunks().Contains("map/chunk_-1_0"));
-            Assert.Equal(new[] { "map/chunk_0_-1", "map/chunk_0_0", "map/chunk_0_1", "map/chunk_1_-1", "map/chunk_1_0",
-                "map/chunk_1_1", "map/chunk_2_-1", "map/chunk_2_0", "map/chunk_2_1" }, Chunks());
+            var inView = new[] { "map/chunk_0_-1", "map/chunk_0_0", "map/chunk_0_1", "map/chunk_1_-1", "map/chunk_1_0",
+                "map/chunk_1_1", "map/chunk_2_-1", "map/chunk_2_0", "map/chunk_2_1" };
+            RunUntil(() => Chunks().SequenceEqual(inView));
+            Assert.Equal(inView, Chunks());
             RunUntil(() => NavMesh.SamplePosition(new Vector3(280f, 0f, 20f), out _, 0.5f, -1));
         }
         finally
