@@ -186,9 +186,13 @@ public class WorldTests(ServerProcess server)
         a.Send(TapOn(a.WaitForScreen("camera: TopCamera"), "Bonfire"));
         var screen = a.WaitForScreen("STOKE anim Stoke");
         float before = Number(screen, @"bonfire: flame ([\d.]+)");
-        screen = a.WaitForScreen(@"bonfire: flame 0\.[4-9]", pattern: true);
-        Assert.Equal(before + 0.2f, Number(screen, @"bonfire: flame ([\d.]+)"), 0.01f);
-        Assert.Equal(before + 0.2f, Number(b.WaitForScreen(@"bonfire: flame 0\.[4-9]", pattern: true), @"bonfire: flame ([\d.]+)"), 0.01f);
+        // The flame shrinks all the while, so "before" is whatever it was: wait for it to have grown, not for a fixed size.
+        foreach (var player in new[] { a, b })
+        {
+            string grown = null;
+            PlayerProcess.WaitUntil(() => Number(grown = player.Screen(), @"bonfire: flame ([\d.]+)") >= before + 0.15f);
+            Assert.Equal(before + 0.2f, Number(grown, @"bonfire: flame ([\d.]+)"), 0.01f);
+        }
         b.WaitForScreen(@"avatar Ann remote [^\n]* STOKE anim Stoke", pattern: true);
         foreach (var player in new[] { a, b })
         {
