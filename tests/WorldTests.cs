@@ -91,6 +91,9 @@ public class WorldTests(ServerProcess server)
         using var a = new PlayerProcess(server: server);
         using var b = new PlayerProcess(server: server);
         Enter("Pond", a, b);
+        // Stops in the shallow ring first: running through it from the start lasts too short a time to be seen.
+        a.Send("tap 640 311");
+        a.WaitForScreen(@"avatar Ann local \([-\d.]+, -1\.40, [^\n]* IDLE ", 30, true);
         a.Send("tap 640 322");
         Assert.InRange(Pos(a.WaitForScreen("touch effect"), "touch effect").z, 27f, 31f);
         a.WaitForScreen(@"avatar Ann local \([-\d.]+, -1\.40, [^\n]* (WALK|RUN) ", 30, true);
