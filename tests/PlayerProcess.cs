@@ -70,13 +70,17 @@ public sealed class PlayerProcess : IDisposable
     }
 
     // Polls `screen` until it shows text (or matches the pattern); returns that screen.
-    public string WaitForScreen(string text, double seconds = 30, bool pattern = false)
+    public string WaitForScreen(string text, double seconds = 30, bool pattern = false) =>
+        WaitForScreen(screen => pattern ? System.Text.RegularExpressions.Regex.IsMatch(screen, text) : screen.Contains(text), $"'{text}'", seconds);
+
+    // Polls `screen` until shown(screen) holds; returns that screen.
+    public string WaitForScreen(Func<string, bool> shown, string what, double seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         string screen;
-        while (!(pattern ? System.Text.RegularExpressions.Regex.IsMatch(screen = Screen(), text) : (screen = Screen()).Contains(text)))
+        while (!shown(screen = Screen()))
         {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException($"'{text}' not shown. Screen:\n{screen}\nOutput:\n{Output}");
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"{what} not shown. Screen:\n{screen}\nOutput:\n{Output}");
             Thread.Sleep(200);
         }
         return screen;

@@ -26,17 +26,9 @@ public class WorldTests(ServerProcess server)
     }
 
     // Waits until the screen shows the avatar (or item, or camera) with the text on its line, within reach of the point.
-    static string WaitAt(PlayerProcess player, string what, string text, Vector3 point, float reach = 0.3f, double seconds = 30)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        string screen;
-        while (!(Regex.Match(screen = player.Screen(), Regex.Escape(what) + "[^\n]*").Value.Contains(text) && Vector3.Distance(Pos(screen, what), point) <= reach))
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException($"{what} {text} not at {point}:\n{screen}");
-            Thread.Sleep(200);
-        }
-        return screen;
-    }
+    static string WaitAt(PlayerProcess player, string what, string text, Vector3 point, float reach = 0.3f, double seconds = 30) =>
+        player.WaitForScreen(screen => Regex.Match(screen, Regex.Escape(what) + "[^\n]*").Value.Contains(text) && Vector3.Distance(Pos(screen, what), point) <= reach,
+            $"{what} {text} at {point}", seconds);
 
     static float Number(string screen, string pattern) =>
         float.Parse(Regex.Match(screen, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
