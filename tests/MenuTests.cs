@@ -116,7 +116,7 @@ public class MenuTests(ServerProcess server)
         using var player = InRoomWithMenu("T", "MenuTap");
         player.Send("tap 640 300");
         player.Send("wait 1.5");
-        Assert.Contains("avatar T local (0.00, 0.00, 0.00)", player.Screen());
+        Assert.Contains("avatar T local (0.00, 0.00, 0.00) yaw 0 head 0 0 IDLE", player.Screen());
         player.Send("click CloseButton");
         player.Send("wait 0.5");
         Assert.DoesNotContain("MenuUI", player.WaitForScreen("Button CfgButton"));
