@@ -419,8 +419,10 @@ public class GiiiUIViewPlay : ZalvinorUIViewBase
     {
         _micButton.style.backgroundImage = new StyleBackground(_textureMic[0]);
         _micButton.SetEnabled(false);
+        _voiceChatState = VivoxVoiceManager.ChatState.ChatOFF;
         _vivoxManager.SetMicMute(true);
         await _vivoxManager.LeaveVoiceChat();
+        await _vivoxManager.StopVoiceChatAsync();
         Debug.Log("vivox leaved.");
 
         var gsd = ZalvinorAvatarsManager.getInstance();
@@ -428,6 +430,7 @@ public class GiiiUIViewPlay : ZalvinorUIViewBase
         gsd.RemoveLocalPlayer();
 
         _messageLog.Clear();
+        _messages.Clear();
 
         await ChangeUI("TopUI");
     }

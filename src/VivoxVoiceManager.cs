@@ -46,19 +46,19 @@ public class VivoxVoiceManager : MonoBehaviour
                     "YOUR_VIVOX_ISSUER",
                     ""
                     ));
-
-                VivoxService.Instance.SetTokenProvider(new VivoxTokenProvider());
-
-                var vivoxConfig = new VivoxConfigurationOptions()
-                {
-                    EnableDtx = false
-                };
-
-                await VivoxService.Instance.InitializeAsync(vivoxConfig);
-
-                _initialized = true;
-                Debug.Log("Unity Services is initialized.");
             }
+
+            VivoxService.Instance.SetTokenProvider(new VivoxTokenProvider());
+
+            var vivoxConfig = new VivoxConfigurationOptions()
+            {
+                EnableDtx = false
+            };
+
+            await VivoxService.Instance.InitializeAsync(vivoxConfig);
+
+            _initialized = true;
+            Debug.Log("Unity Services is initialized.");
             VivoxService.Instance.ParticipantAddedToChannel   += OnParticipantAdded;
             VivoxService.Instance.ParticipantRemovedFromChannel += OnParticipantRemoved;
             VivoxService.Instance.ChannelLeft                  += OnChannelLeft;
@@ -168,6 +168,7 @@ public class VivoxVoiceManager : MonoBehaviour
             var _3d_options = new Channel3DProperties(  32, 2, 1.0f, AudioFadeModel.InverseByDistance);
             await VivoxService.Instance.JoinPositionalChannelAsync(roomId + "_3D",ChatCapability.AudioOnly, _3d_options);
             _joined3DChannelName = roomId + "_3D";
+            _chatState = ChatState.Chat3DIn;
             await VivoxService.Instance.JoinGroupChannelAsync(roomId + "_2D",ChatCapability.AudioOnly);
             SetAudioMode(true);
         }

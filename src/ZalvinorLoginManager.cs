@@ -130,7 +130,7 @@ public class ZalvinorLoginManager
     /// <summary>
     /// マイアバター取得
     /// </summary>
-    public  string GetMyAvatarFileName()
+    public async Task<string> GetMyAvatarFileName()
     {
         if (_loginId == null)
         {
@@ -147,7 +147,7 @@ public class ZalvinorLoginManager
             // 非同期待機(待機中に他の処理に操作が戻る操作に関して)
             while (!operation.isDone)
             {
-                Task.Yield(); // 非同期関数の場合何かしらの処理がなければ制御が戻らない
+                await Task.Yield(); // 非同期関数の場合何かしらの処理がなければ制御が戻らない
             }
 
             // サーバー接続に失敗

@@ -105,7 +105,15 @@ public class ZalvinorUI
 
     public void UpdateAction(ZalvinorAnimController.ActionDef action, Animator animator)
     {
+        if (_controller == null)
+        {
+            return;
+        }
         GiiiUIViewPlay gui = (GiiiUIViewPlay)_controller.GetZalvinorUI("PlayUI");
+        if (gui == null)
+        {
+            return;
+        }
         switch (action)
         {
             case ZalvinorAnimController.ActionDef.IDLE:

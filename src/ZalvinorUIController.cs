@@ -161,7 +161,9 @@ public class ZalvinorUIController : MonoBehaviour
         if (_navMeshMgr != null) {
             _navMeshMgr._playerTransform = _startingPoint;
         }
-        await _streamingMgr.LoadChunk();
+        if (_streamingMgr != null) {
+            await _streamingMgr.LoadChunk();
+        }
     }
 
     //=========================================================================
@@ -175,7 +177,7 @@ public class ZalvinorUIController : MonoBehaviour
         {
             if (ZalvinorLoginManager.getInstance().IsLoggedIn()) {
                 ZalvinorUI.getInstance().ProgressStart("Load\r\nMyAvatar");
-                string myAvatarFileName = ZalvinorLoginManager.getInstance().GetMyAvatarFileName();
+                string myAvatarFileName = await ZalvinorLoginManager.getInstance().GetMyAvatarFileName();
                 if (!string.IsNullOrEmpty(myAvatarFileName))
                 {
                     bool isDownloaded = await GalriRo.ZalvinorAvatarsManager.getInstance().DownloadVrmFileAsync(myAvatarFileName);
@@ -430,7 +432,7 @@ public class ZalvinorUIController : MonoBehaviour
     //=========================================================================
     public ZalvinorUIViewBase GetZalvinorUI(string prefabName)
     {
-        var instance = _instanceList[prefabName];
+        _instanceList.TryGetValue(prefabName, out var instance);
         if (instance == null) {
             return null;
         }

@@ -89,6 +89,7 @@ public class ZalvinorUIViewMain : ZalvinorUIViewBase
             await Task.Delay(1000);
         }
         ZalvinorUI.getInstance().ProgressEnd();
+        if (string.IsNullOrEmpty(ZalvinorAvatarsManager.getInstance().GetPlayerId())) { return; }
         await ChangeUI("PlayUI");
     }
 
@@ -101,7 +102,7 @@ public class ZalvinorUIViewMain : ZalvinorUIViewBase
         if (ZalvinorLoginManager.getInstance().IsLoggedIn())
         {
             //ログイン中の場合の処理
-            string MyFileName = ZalvinorLoginManager.getInstance().GetMyAvatarFileName();
+            string MyFileName = await ZalvinorLoginManager.getInstance().GetMyAvatarFileName();
             string localPath = Path.Combine(ZalvinorAvatarsManager.getInstance().GetCachePath(), MyFileName);
             if (File.Exists(localPath))
             {
@@ -123,6 +124,7 @@ public class ZalvinorUIViewMain : ZalvinorUIViewBase
         {
             if (!Path.GetFileName(file).StartsWith("Avatar_")) { continue; }
             var name = VrmMetaReader.GetVrmName(file);
+            if (_avatarLocalPathMap.ContainsKey(name)) { continue; }
             _avatarListField.choices.Add(name);
             _avatarLocalPathMap.Add(name, file);
         }

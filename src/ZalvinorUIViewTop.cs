@@ -190,7 +190,6 @@ public class ZalvinorUIViewTop : ZalvinorUIViewBase
     {
         string uri = ZalvinorAvatarsManager.getInstance().GetServerUrl("/api/v1.0/version");
         using var webRequest = UnityWebRequest.Get(uri);
-        webRequest.certificateHandler = new AcceptAllCertificates();
         webRequest.timeout = 5; // 失敗時のタイムアウト5秒
 
         var asyncOperation = webRequest.SendWebRequest();

@@ -37,7 +37,11 @@ public class ConnectTests(ServerProcess server)
     [Fact]
     public void MainScreenNamesAvatarsAndShowsTheChosenThumbnail()
     {
-        using var player = new PlayerProcess(server: server);
+        // A second cached file of the same avatar is named once.
+        var data = Directory.CreateTempSubdirectory("player-").FullName;
+        Directory.CreateDirectory(Path.Combine(data, "CacheAvatars"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "avatars", "Avatar_Sample1.vrm"), Path.Combine(data, "CacheAvatars", "Avatar_Copy.vrm"));
+        using var player = new PlayerProcess(data, server);
         var screen = player.Connect();
         Assert.Matches("choices=\\[Sample (One|Two) \\| Sample (One|Two)\\]", screen);
         Assert.Contains("TextField RoomField \"Free\"", screen);
