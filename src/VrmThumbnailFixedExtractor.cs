@@ -139,6 +139,10 @@ public class VrmThumbnailFixedExtractor
 				{
 					return tex;
 				}
+				else
+				{
+					UnityEngine.Object.Destroy(tex);
+				}
 			}
 		}
 		catch (Exception e)

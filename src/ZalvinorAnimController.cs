@@ -118,6 +118,8 @@ public class ZalvinorAnimController
                 }
                 animator.SetInteger("Swim", 0);     // 陸
                 animator.SetInteger("Move", 3);     // 歩き
+                ZalvinorStateManager.getInstance(animator).SitChair = false;
+                ZalvinorStateManager.getInstance(animator).SitGrand = false;
                 break;
 
             case ActionDef.RUN:
@@ -135,6 +137,8 @@ public class ZalvinorAnimController
                 }
                 animator.SetInteger("Swim", 0);     // 陸
                 animator.SetInteger("Move", 5);     // 走り
+                ZalvinorStateManager.getInstance(animator).SitChair = false;
+                ZalvinorStateManager.getInstance(animator).SitGrand = false;
                 break;
 
             // SIT and GROUND_SIT only raise their own bool. They leave the other pose bools and

@@ -174,6 +174,11 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
         _headLight = Instantiate(prefabHead);
         // 上胸のボーンに追従
         Transform head = _animator.GetBoneTransform(HumanBodyBones.UpperChest);
+        if (head == null)
+        {
+            // 上胸のボーンがない場合は胸のボーンに付ける
+            head = _animator.GetBoneTransform(HumanBodyBones.Chest);
+        }
         // The bone is the parent without keeping world position, so the offset puts the light 8 cm
         // up and 8 cm forward in the upper chest bone's local space.
         _headLight.transform.SetParent(head, false);
@@ -807,16 +812,16 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
 
                 // NavMesh上にマージンをかけた座標を求める
                 Vector3 checkPos = _agent.nextPosition;
-                checkPos.y += _agent.baseOffset;
+                checkPos.y -= _agent.baseOffset;
                 // The point is snapped to the nearest NavMesh point within one agent radius.
-                // baseOffset is added before sampling and removed after, so a floating avatar
+                // baseOffset is removed before sampling and added back after, so a floating avatar
                 // keeps its raised height. With no NavMesh point that close, the root-motion
                 // position stands.
                 if (NavMesh.SamplePosition(checkPos, out NavMeshHit hit, _agent.radius, NavMesh.AllAreas))
                 {
                     // 接地誤差分を反映した座標に移動する
                     Vector3 targetPosition = hit.position;
-                    targetPosition.y -= _agent.baseOffset;
+                    targetPosition.y += _agent.baseOffset;
                     transform.position = targetPosition;
                 }
 

@@ -67,6 +67,11 @@ public class ZalvinorAvatarRemote : MonoBehaviour, IZalvinorAvatarBase
         // プレハブからインスタンス
         _headLight = Instantiate(light);
         Transform upperChest = _animator.GetBoneTransform(HumanBodyBones.UpperChest);
+        if (upperChest == null)
+        {
+            // 上胸のボーンがない場合は胸のボーンに付ける
+            upperChest = _animator.GetBoneTransform(HumanBodyBones.Chest);
+        }
         _headLight.transform.SetParent(upperChest, false);
 
         // 上胸にプレハブを配置
@@ -112,6 +117,15 @@ public class ZalvinorAvatarRemote : MonoBehaviour, IZalvinorAvatarBase
                 default:
                     break;
             }
+        }
+    }
+
+    // 座っていた椅子を空ける
+    void OnDestroy()
+    {
+        if (_sittingChair != null)
+        {
+            _sittingChair.SetOccupied(false);
         }
     }
 

@@ -59,6 +59,11 @@ public class ZalvinorCameraFps : MonoBehaviour
         // アイキャッチポイント設定
         Transform leftEye = _animator.GetBoneTransform(HumanBodyBones.LeftEye);
         Transform rightEye = _animator.GetBoneTransform(HumanBodyBones.RightEye);
+        if (leftEye == null || rightEye == null)
+        {
+            // 目のボーンがない場合は頭のボーンを使う
+            leftEye = rightEye = _animator.GetBoneTransform(HumanBodyBones.Head);
+        }
 
         // この2つの中央にカメラをセットする
         Vector3 cameraPos = (leftEye.position + rightEye.position) * 0.5f;
@@ -140,6 +145,11 @@ public class ZalvinorCameraFps : MonoBehaviour
         // アイキャッチポイント設定
         Transform leftEye = _animator.GetBoneTransform(HumanBodyBones.LeftEye);
         Transform rightEye = _animator.GetBoneTransform(HumanBodyBones.RightEye);
+        if (leftEye == null || rightEye == null)
+        {
+            // 目のボーンがない場合は頭のボーンを使う
+            leftEye = rightEye = _animator.GetBoneTransform(HumanBodyBones.Head);
+        }
 
         // この2つの中央にカメラをセットする
         Vector3 cameraPos = (leftEye.position + rightEye.position) * 0.5f;

@@ -87,11 +87,15 @@ public class ZalvinorItemBonfire : ZalvinorItem
         }
 
         bool bRaiseMax = false;
+        bool bRequestingEject = false;
         private async void OnUpdateEnding()
         {
             if (_forceEjectPlayerId == null)
             {
+                if (bRequestingEject) return;
+                bRequestingEject = true;
                 _forceEjectPlayerId = await GalriRo.ZalvinorAvatarsManager.getInstance().GetForceEjectionPlayerId();
+                bRequestingEject = false;
             }
             if (_forceEjectPlayerId == null) return;
 
@@ -161,6 +165,7 @@ public class ZalvinorItemBonfire : ZalvinorItem
             _flameSize = Mathf.Min(FIRE_MAX, _flameSize + FIRE_INIT);
 
             _fireState = FireState.Burning;
+            _fire.Play();
             GalriRo.ZalvinorAvatarsManager.getInstance().SendStoke(_flameSize);
         }
 

@@ -154,7 +154,7 @@ public class ZalvinorMapStreamingManager : MonoBehaviour
             }
 
             // ロードしたTerrainを直接取得し、法線マップを有効化する
-            Terrain terrain = loadedObj.GetComponentInChildren<Terrain>();
+            Terrain terrain = loadedObj != null ? loadedObj.GetComponentInChildren<Terrain>() : null;
             if (terrain != null && terrain.materialTemplate != null)
             {
                 terrain.materialTemplate.EnableKeyword("_TERRAIN_NORMAL_MAP");

@@ -85,6 +85,10 @@ public class ZalvinorNavMeshSurfaceManager : MonoBehaviour
                         yield return null;
                     }
 
+                    if (mf == null)
+                    {
+                        continue;
+                    }
                     var mesh = mf.sharedMesh;
                     if (mf.gameObject.layer != waterLayer &&
                         mesh != null &&
@@ -112,6 +116,10 @@ public class ZalvinorNavMeshSurfaceManager : MonoBehaviour
                         yield return null;
                     }
 
+                    if (terrain == null)
+                    {
+                        continue;
+                    }
                     TerrainData td = terrain.terrainData;
                     if (td != null)
                     {

@@ -42,7 +42,7 @@ public class ZalvinorUtil
         if (animator == null || !animator.isHuman)
         {
             Debug.LogWarning("Animatorが見つからないか、Humanoidとしてセットアップされていません。");
-            return new Quaternion();
+            return Quaternion.identity;
         }
 
         Transform head = animator.GetBoneTransform(HumanBodyBones.Head);
@@ -93,7 +93,7 @@ public class ZalvinorUtil
     {
         for (int i = 0; i < 100; i++)
         {
-            animetor.transform.position = Vector3.Slerp(animetor.transform.position, position, Time.deltaTime * speed);
+            animetor.transform.position = Vector3.Lerp(animetor.transform.position, position, Time.deltaTime * speed);
             yield return null;
         }
 

@@ -94,10 +94,11 @@ public sealed class PlayerProcess : IDisposable
         return WaitForScreen("MainUI(Clone)");
     }
 
-    // Connects, then enters the room with the first avatar of the list; returns the play screen.
-    public string EnterRoom(string name, string room)
+    // Connects, then enters the room with the avatar (the first of the list by default); returns the play screen.
+    public string EnterRoom(string name, string room, string avatar = null)
     {
         Connect();
+        if (avatar != null) Send("set AvatarList " + avatar);
         Send("set NameField " + name);
         Send("set RoomField " + room);
         Send("click StartButton");

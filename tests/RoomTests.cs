@@ -1,4 +1,6 @@
 // Jobs of entering a room: avatars, other players, chat, head light, voice chat and leaving.
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 [Collection("game")]
@@ -15,6 +17,38 @@ public class RoomTests(ServerProcess server)
         Assert.Contains("camera: FpsCamera", screen);
         screen = player.WaitForScreen("2D self");
         Assert.Matches("voice: logged in as \\S+, muted yes.*_3D 3D self.*_2D 2D self", screen);
+    }
+
+    // The optional eye and upper chest bones missing: the camera sits at the head, the light on the chest.
+    [Fact]
+    public void AnAvatarWithoutEyeOrUpperChestBonesGetsItsCameraAndHeadLight()
+    {
+        using var player = new PlayerProcess(CacheWithoutEyesAndUpperChest(), server);
+        var screen = player.EnterRoom("Alice", "Bones", "Eyeless");
+        Assert.Contains("camera: FpsCamera (0.00, 1.", screen);
+        player.Send("click LightButton");
+        player.WaitForScreen("avatar Alice local [^\n]* head light #FFCC99\n", pattern: true);
+        Assert.DoesNotContain("Exception", player.Output);
+    }
+
+    // A data folder whose cache holds the sample avatar named Eyeless, its rig without eye and upper chest bones.
+    static string CacheWithoutEyesAndUpperChest()
+    {
+        var glb = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "avatars", "Avatar_Sample1.vrm"));
+        int jsonLength = BitConverter.ToInt32(glb, 12);
+        var json = JsonNode.Parse(glb.AsSpan(20, jsonLength));
+        var vrm = json["extensions"]["VRMC_vrm"];
+        vrm["meta"]["name"] = "Eyeless";
+        foreach (var bone in new[] { "leftEye", "rightEye", "upperChest" }) vrm["humanoid"]["humanBones"].AsObject().Remove(bone);
+        var jsonText = json.ToJsonString();
+        var text = Encoding.UTF8.GetBytes(jsonText.PadRight((jsonText.Length + 3) / 4 * 4));
+        var bin = glb.AsSpan(20 + jsonLength).ToArray();
+        var file = glb.Take(8).Concat(BitConverter.GetBytes(20 + text.Length + bin.Length)).Concat(BitConverter.GetBytes(text.Length))
+            .Concat(glb.Skip(16).Take(4)).Concat(text).Concat(bin).ToArray();
+        var data = Directory.CreateTempSubdirectory("player-").FullName;
+        Directory.CreateDirectory(Path.Combine(data, "CacheAvatars"));
+        File.WriteAllBytes(Path.Combine(data, "CacheAvatars", "Avatar_Eyeless.vrm"), file);
+        return data;
     }
 
     [Fact]
@@ -68,7 +102,16 @@ public class RoomTests(ServerProcess server)
     public void ChatLogKeepsTheNewestTwenty()
     {
         using var player = new PlayerProcess(server: server);
+        // What the log showed before leaving is gone on return, and the log trims as before.
         player.EnterRoom("Alice", "Talk");
+        player.Send("set MessageField line 0");
+        player.Send("click SendButton");
+        player.WaitForScreen("\"line 0\"");
+        player.Send("click CfgButton");
+        player.Send("click ExitButton");
+        player.WaitForScreen("TopUI(Clone)");
+        player.EnterRoom("Alice", "Talk");
+        Assert.DoesNotContain("\"line 0\"", player.Screen());
         for (int i = 1; i <= 21; i++)
         {
             player.Send($"set MessageField line {i}");
@@ -128,6 +171,17 @@ public class RoomTests(ServerProcess server)
         Assert.Matches("muted no.*transmitting \\S+_2D;", player.WaitForScreen("bg=icon_mic_world"));
         player.Send("click MicButton");
         Assert.Contains("muted yes", player.WaitForScreen("bg=icon_mic_off"));
+
+        // Left with the mic on, the room entered again starts muted, and the voice joins under the new player.
+        player.Send("click MicButton");
+        player.WaitForScreen("bg=icon_mic_near");
+        player.Send("click CfgButton");
+        player.Send("click ExitButton");
+        player.WaitForScreen("TopUI(Clone)");
+        player.EnterRoom("Alice", "Voice");
+        player.WaitForScreen("2D self");
+        player.Send("click MicButton");
+        Assert.Matches("muted no.*transmitting \\S+_3D;", player.WaitForScreen("bg=icon_mic_near"));
     }
 
     [Theory]
@@ -146,7 +200,7 @@ public class RoomTests(ServerProcess server)
             alice.Send("wait 1");
             var screen = alice.Screen();
             Assert.DoesNotContain("avatar ", screen);
-            Assert.Matches("voice: .*transmitting $", screen.Split('\n').First(l => l.StartsWith("voice:")));
+            Assert.DoesNotContain("voice:", screen);
         }
         else
         {

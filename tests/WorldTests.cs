@@ -116,6 +116,14 @@ public class WorldTests(ServerProcess server)
         a.Send("tap 640 100");
         a.WaitForScreen(@"avatar Ann local [^\n]* WALK anim Walk", pattern: true);
         b.WaitForScreen(@"item Chair [^\n]* state None\n", pattern: true);
+
+        // Leaving while seated frees the chair too.
+        b.Send(TapOn(b.Screen(), "Chair"));
+        b.WaitForScreen(@"avatar Bob local [^\n]* SIT anim Sitting", 30, true);
+        a.WaitForScreen(@"item Chair [^\n]* state None occupied", 30, true);
+        b.Dispose();
+        a.WaitForScreen("/ 1人");
+        a.WaitForScreen(@"item Chair [^\n]* state None\n", pattern: true);
     }
 
     [Fact]

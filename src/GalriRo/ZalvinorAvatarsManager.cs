@@ -253,22 +253,6 @@ namespace GalriRo
         //
         public async void DisconnectServer()
         {
-            if (_channel != null)
-            {
-                // チャンネルのシャットダウン
-                try
-                {
-                    await _channel.ShutdownAsync();
-                    Debug.Log("LocationClient: チャンネルをシャットダウンしました");
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError($"LocationClient: チャンネルのシャットダウンに失敗しました: {ex.Message}");
-                }
-
-                await _channel.ShutdownAsync();
-            }
-
             // サーバーを切断
             if (_hub != null)
             {
@@ -281,6 +265,20 @@ namespace GalriRo
                 catch (Exception ex)
                 {
                     Debug.LogError("LocationClient: サーバーからの切断に失敗しました: " + ex.Message); // 例外が発生した場合にエラーログを出力
+                }
+            }
+
+            if (_channel != null)
+            {
+                // チャンネルのシャットダウン
+                try
+                {
+                    await _channel.ShutdownAsync();
+                    Debug.Log("LocationClient: チャンネルをシャットダウンしました");
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogError($"LocationClient: チャンネルのシャットダウンに失敗しました: {ex.Message}");
                 }
             }
 
@@ -684,7 +682,12 @@ namespace GalriRo
             int playerCount = 0;
             lock (_lockObject)
             {
-                _players.Remove(playerId);
+                if (!_players.Remove(playerId))
+                {
+                    // ロード中に退出したプレイヤー
+                    UnityEngine.Object.Destroy(playerObj);
+                    return;
+                }
                 _players.Add(playerId, playerObj);
 
                 Debug.Log("プレイヤー参加 : [" + playerId + "] " + playerName);
@@ -707,7 +710,7 @@ namespace GalriRo
                 if (_players.ContainsKey(playerId))
                 {
                     GameObject disconnectPlayer = _players[playerId];
-                    string playerName = disconnectPlayer.GetComponent<ZalvinorAvatarRemote>()._playerName;                   
+                    string playerName = disconnectPlayer != null ? disconnectPlayer.GetComponent<ZalvinorAvatarRemote>()._playerName : null;
                     UnityEngine.Object.Destroy(disconnectPlayer);
                     _players.Remove(playerId);
 
@@ -786,14 +789,14 @@ namespace GalriRo
             vrmFile += vrmFile.StartsWith("MyAvatar_") ? ".dat" : ".vrm";
             // キャッシュパスからVRMファイルを取得
             string vrmFilePath = Path.Combine(GetCachePath(), vrmFile);
-            if (!File.Exists(vrmFilePath))
-            {
-                // ネットワーク上から取得を試みる
-                await DownloadVrmFileAsync(vrmFile);
-            }
-
             try
             {
+                if (!File.Exists(vrmFilePath))
+                {
+                    // ネットワーク上から取得を試みる
+                    await DownloadVrmFileAsync(vrmFile);
+                }
+
                 Vrm10Instance trimInstance = null;
                 if (vrmFile.StartsWith("MyAvatar_"))
                 {
