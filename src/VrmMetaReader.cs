@@ -35,7 +35,7 @@ public static class VrmMetaReader
                 byte[] jsonData = br.ReadBytes((int)jsonLen);
                 VrmJson vrmJson = JsonUtility.FromJson<VrmJson>(System.Text.Encoding.UTF8.GetString(jsonData));
                 Debug.Log("CharName:[" + vrmJson.extensions.VRMC_vrm.meta.name + "]");
-                return vrmJson.extensions.VRMC_vrm.meta.name ?? Path.GetFileNameWithoutExtension(vrmFilePath);
+                return vrmJson.extensions.VRMC_vrm.meta.name ?? string.Empty;
             }
         }
         catch (Exception ex)
