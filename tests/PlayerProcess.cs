@@ -107,6 +107,14 @@ public sealed class PlayerProcess : IDisposable
         return WaitForScreen("Button MicButton(?![^\n]*disabled)", 30, pattern: true);
     }
 
+    // Leaves the room by the menu's exit; returns the top screen.
+    public string LeaveRoom()
+    {
+        Send("click CfgButton");
+        Send("click ExitButton");
+        return WaitForScreen("TopUI(Clone)");
+    }
+
     // Enters the players, each under its name, into one room at once and waits until each sees all the others;
     // returns each one's screen once it shows the room's count.
     public static string[] EnterRoom(string room, params (PlayerProcess player, string name)[] entries)

@@ -107,9 +107,7 @@ public class RoomTests(ServerProcess server)
         player.Send("set MessageField line 0");
         player.Send("click SendButton");
         player.WaitForScreen("\"line 0\"");
-        player.Send("click CfgButton");
-        player.Send("click ExitButton");
-        player.WaitForScreen("TopUI(Clone)");
+        player.LeaveRoom();
         player.EnterRoom("Alice", "Talk");
         Assert.DoesNotContain("\"line 0\"", player.Screen());
         for (int i = 1; i <= 21; i++)
@@ -175,9 +173,7 @@ public class RoomTests(ServerProcess server)
         // Left with the mic on, the room entered again starts muted, and the voice joins under the new player.
         player.Send("click MicButton");
         player.WaitForScreen("bg=icon_mic_near");
-        player.Send("click CfgButton");
-        player.Send("click ExitButton");
-        player.WaitForScreen("TopUI(Clone)");
+        player.LeaveRoom();
         player.EnterRoom("Alice", "Voice");
         player.WaitForScreen("2D self");
         player.Send("click MicButton");
@@ -194,9 +190,7 @@ public class RoomTests(ServerProcess server)
         PlayerProcess.EnterRoom(byMenu ? "Exit" : "Kill", (alice, "Alice"), (bob, "Bob"));
         if (byMenu)
         {
-            alice.Send("click CfgButton");
-            alice.Send("click ExitButton");
-            alice.WaitForScreen("TopUI(Clone)");
+            alice.LeaveRoom();
             alice.Send("wait 1");
             var screen = alice.Screen();
             Assert.DoesNotContain("avatar ", screen);
