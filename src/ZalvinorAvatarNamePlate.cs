@@ -32,7 +32,7 @@ public class ZalvinorAvatarNamePlate : MonoBehaviour
         {
             return;
         }
-        var playUi = (GiiiUIViewPlay)controller.GetZalvinorUI("PlayUI");
+        var playUi = (ZalvinorUIViewPlay)controller.GetZalvinorUI("PlayUI");
         _uiDocument = playUi.gameObject.GetComponent<UIDocument>();
 
         if (_uiDocument == null)

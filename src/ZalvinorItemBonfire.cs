@@ -110,7 +110,7 @@ public class ZalvinorItemBonfire : ZalvinorItem
                 Debug.Log($"Eject:[{_forceEjectPlayerId}], playId:[{playerId}]");
                 if (_forceEjectPlayerId == playerId)
                 {
-                    ((GiiiUIViewPlay)ZalvinorUI.getInstance().GetZalvinorUI("PlayUI")).OnExitButtonClicked();
+                    ((ZalvinorUIViewPlay)ZalvinorUI.getInstance().GetZalvinorUI("PlayUI")).OnExitButtonClicked();
                 }
             }
 

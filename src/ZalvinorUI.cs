@@ -41,7 +41,7 @@ public class ZalvinorUI
         {
             return;
         }
-        GiiiUIViewPlay gui = (GiiiUIViewPlay)_controller.GetZalvinorUI("PlayUI");
+        ZalvinorUIViewPlay gui = (ZalvinorUIViewPlay)_controller.GetZalvinorUI("PlayUI");
         if (gui != null)
         {
             gui.SetPlayerCount(count);
@@ -109,7 +109,7 @@ public class ZalvinorUI
         {
             return;
         }
-        GiiiUIViewPlay gui = (GiiiUIViewPlay)_controller.GetZalvinorUI("PlayUI");
+        ZalvinorUIViewPlay gui = (ZalvinorUIViewPlay)_controller.GetZalvinorUI("PlayUI");
         if (gui == null)
         {
             return;

@@ -349,9 +349,9 @@ public class ZalvinorUIController : MonoBehaviour
 
     //=========================================================================
     /// <summary>
-    /// FPSカメラのGiiCameraFpsを取得
+    /// FPSカメラのZalvinorCameraFpsを取得
     /// </summary>
-    /// <returns>FPSカメラが持つGiiCameraFps</returns>
+    /// <returns>FPSカメラが持つZalvinorCameraFps</returns>
     //=========================================================================
     public ZalvinorCameraFps GetCameraFps()
     {
@@ -425,10 +425,10 @@ public class ZalvinorUIController : MonoBehaviour
 
     //=========================================================================
     /// <summary>
-    /// 指定したUIのGiiUIViewBaseを取得する
+    /// 指定したUIのZalvinorUIViewBaseを取得する
     /// </summary>
     /// <param name="prefabName">プレハブの名前</param>
-    /// <returns>引数で指定したUIのGiiUIViewBase</returns>
+    /// <returns>引数で指定したUIのZalvinorUIViewBase</returns>
     //=========================================================================
     public ZalvinorUIViewBase GetZalvinorUI(string prefabName)
     {
@@ -542,7 +542,7 @@ public class ZalvinorUIController : MonoBehaviour
     //=========================================================================
     public void OnRecieveMessage(GameObject sender, string message)
     {
-        var uiInstance = (GiiiUIViewPlay)GetZalvinorUI("PlayUI");
+        var uiInstance = (ZalvinorUIViewPlay)GetZalvinorUI("PlayUI");
         if (uiInstance != null) {
             uiInstance.OnRecieveMessage(sender, message);
         }

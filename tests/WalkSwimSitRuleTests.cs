@@ -76,7 +76,7 @@ public class WalkSwimSitRuleTests
         var state = ZalvinorStateManager.getInstance(animator);
         (state.HoldingItem, state.SitChair, state.SitGrand, state.Drinking) =
             (flags.Contains("hold"), flags.Contains("chair"), flags.Contains("ground"), flags.Contains("drinking"));
-        var gui = (GiiiUIViewPlay)play.Controller.GetZalvinorUI("PlayUI");
+        var gui = (ZalvinorUIViewPlay)play.Controller.GetZalvinorUI("PlayUI");
         var root = gui.GetComponent<UIDocument>().rootVisualElement;
         foreach (bool before in new[] { false, true })
         {

@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
-public class GiiiUIViewPlay : ZalvinorUIViewBase
+public class ZalvinorUIViewPlay : ZalvinorUIViewBase
 {
     private VisualElement _root;
     private Button _viewButton;
