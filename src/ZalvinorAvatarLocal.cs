@@ -57,7 +57,7 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
     private GameObject _headLight;
     
     // タッチエフェクトのインスタンス
-    private GameObject _touchEffectPrefab;
+    private GameObject _touchEffect;
 
     // 初期位置
     public Vector3 _firstPosition;
@@ -116,8 +116,8 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
         var prefabTouchEffect = Resources.Load<GameObject>("TouchEffect");
         // The effect is instanced once and afterwards only moved and toggled; OnDestroy destroys
         // it together with the avatar.
-        _touchEffectPrefab = Instantiate(prefabTouchEffect);
-        _touchEffectPrefab.SetActive(false);    // 初期状態では非表示
+        _touchEffect = Instantiate(prefabTouchEffect);
+        _touchEffect.SetActive(false);    // 初期状態では非表示
         
         _vrmInstance = GetComponent<Vrm10Instance>();
         _animator = GetComponent<Animator>();
@@ -173,15 +173,15 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
         var prefabHead = Resources.Load<GameObject>("HeadLight");
         _headLight = Instantiate(prefabHead);
         // 上胸のボーンに追従
-        Transform head = _animator.GetBoneTransform(HumanBodyBones.UpperChest);
-        if (head == null)
+        Transform upperChest = _animator.GetBoneTransform(HumanBodyBones.UpperChest);
+        if (upperChest == null)
         {
             // 上胸のボーンがない場合は胸のボーンに付ける
-            head = _animator.GetBoneTransform(HumanBodyBones.Chest);
+            upperChest = _animator.GetBoneTransform(HumanBodyBones.Chest);
         }
         // The bone is the parent without keeping world position, so the offset puts the light 8 cm
         // up and 8 cm forward in the upper chest bone's local space.
-        _headLight.transform.SetParent(head, false);
+        _headLight.transform.SetParent(upperChest, false);
         _headLight.transform.localPosition = new Vector3(0, 0.08f, 0.08f);
 
         // ライトは基本オフ
@@ -299,9 +299,9 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
     /// </summary>
     void OnDestroy()
     {
-        if(_touchEffectPrefab != null)
+        if(_touchEffect != null)
         {
-            Destroy(_touchEffectPrefab);
+            Destroy(_touchEffect);
         }
     }
 
@@ -312,8 +312,8 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
     {
         // Other players are told the woods were released before the local slot is cleared, because
         // ReleaseItem nulls the item reference.
-        ZalvinorItem.ItemInfo Item = _item[ZalvinorItem.ItemType.WOODS];
-        GalriRo.ZalvinorAvatarsManager.getInstance().SendFireWoodState(Item._item, DralaZo.Location.ItemState.Release);
+        ZalvinorItem.ItemInfo woods = _item[ZalvinorItem.ItemType.WOODS];
+        GalriRo.ZalvinorAvatarsManager.getInstance().SendFireWoodState(woods._item, DralaZo.Location.ItemState.Release);
 
         ReleaseItem(ZalvinorItem.ItemType.WOODS);
     }
@@ -397,7 +397,7 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
                 cur_action = ZalvinorAnimController.ActionDef.IDLE;
 
                 // タップエフェクトを隠す（歩き始めの移動先表示を隠す）
-                _touchEffectPrefab.SetActive(false);
+                _touchEffect.SetActive(false);
 
                 // タッチ操作による到達の場合
                 if (isMove)
@@ -601,8 +601,8 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
                             if (_agent.SetDestination(pos))
                             {
                                 // エフェクトを表示
-                                _touchEffectPrefab.transform.position = pos + new Vector3(0f, 0.1f, 0f);
-                                _touchEffectPrefab.SetActive(true);
+                                _touchEffect.transform.position = pos + new Vector3(0f, 0.1f, 0f);
+                                _touchEffect.SetActive(true);
                                 ret = true;
                             }
                             // ナビゲーションメッシュを目指せなかった場合
@@ -703,7 +703,7 @@ public class ZalvinorAvatarLocal : MonoBehaviour, IZalvinorAvatarBase
                     _agent.ResetPath();
 
                     // タップエフェクトを隠す
-                    _touchEffectPrefab.SetActive(false);
+                    _touchEffect.SetActive(false);
 
                     // アイテムへの到着判定（アイテムの情報参照を持っていても、ResetPath()されていたら目的地についているはずである）
                     foreach (ZalvinorItem.ItemInfo item in _item.Values)

@@ -205,11 +205,11 @@ public class ZalvinorAvatarRemote : MonoBehaviour, IZalvinorAvatarBase
                 float rotationAngleY = Vector3.SignedAngle(baseForward, targetForward, Vector3.up);    // 水平方向
                 rotationAngleY = Mathf.Clamp(rotationAngleY, -45.0f, 45.0f) / 2;
                 float rotationAngleX = _pitch / 2;  // 垂直方向
-                Transform baseT = _animator.GetBoneTransform(HumanBodyBones.Neck);
-                Transform baseTU = _animator.GetBoneTransform(HumanBodyBones.Head);
+                Transform neck = _animator.GetBoneTransform(HumanBodyBones.Neck);
+                Transform head = _animator.GetBoneTransform(HumanBodyBones.Head);
                 // ある軸に回転を足すと、他の軸に影響する場合がある。LookRotationでなくEulerの方が良さそうに見える。
-                baseT.localRotation = baseT.localRotation * Quaternion.Euler(rotationAngleX, rotationAngleY, 0);
-                baseTU.localRotation = baseTU.localRotation * Quaternion.Euler(rotationAngleX, rotationAngleY, 0);
+                neck.localRotation = neck.localRotation * Quaternion.Euler(rotationAngleX, rotationAngleY, 0);
+                head.localRotation = head.localRotation * Quaternion.Euler(rotationAngleX, rotationAngleY, 0);
 
             }
         }
@@ -218,12 +218,12 @@ public class ZalvinorAvatarRemote : MonoBehaviour, IZalvinorAvatarBase
         {
             float rotationAngleX = _pitch / 2;
 
-            Transform baseT = _animator.GetBoneTransform(HumanBodyBones.Neck);
-            Transform baseTU = _animator.GetBoneTransform(HumanBodyBones.Head);
+            Transform neck = _animator.GetBoneTransform(HumanBodyBones.Neck);
+            Transform head = _animator.GetBoneTransform(HumanBodyBones.Head);
 
             // ある軸に回転を足すと、他の軸に影響する場合がある。LookRotationでなくEulerの方が良さそうに見える。
-            baseT.localRotation = baseT.localRotation * Quaternion.Euler(rotationAngleX, 0, 0);
-            baseTU.localRotation = baseTU.localRotation * Quaternion.Euler(rotationAngleX, 0, 0);
+            neck.localRotation = neck.localRotation * Quaternion.Euler(rotationAngleX, 0, 0);
+            head.localRotation = head.localRotation * Quaternion.Euler(rotationAngleX, 0, 0);
         }
 
         _idleTime += Time.deltaTime;
@@ -255,11 +255,11 @@ public class ZalvinorAvatarRemote : MonoBehaviour, IZalvinorAvatarBase
 
                 angle.Normalize();
 
-                Transform baseT = _animator.GetBoneTransform(HumanBodyBones.Neck);
-                Transform baseTU = _animator.GetBoneTransform(HumanBodyBones.Head);
+                Transform neck = _animator.GetBoneTransform(HumanBodyBones.Neck);
+                Transform head = _animator.GetBoneTransform(HumanBodyBones.Head);
                 // ある軸に回転を足すと、他の軸に影響する場合がある。LookRotationでなくEulerの方が良さそうに見える。
-                baseT.localRotation = baseT.localRotation * Quaternion.Euler(angle);
-                baseTU.localRotation = baseTU.localRotation * Quaternion.Euler(angle);
+                neck.localRotation = neck.localRotation * Quaternion.Euler(angle);
+                head.localRotation = head.localRotation * Quaternion.Euler(angle);
             }
         }
 

@@ -140,8 +140,8 @@ public class ZalvinorUIViewPlay : ZalvinorUIViewBase
         };
         _putButton.clicked += () =>
         {
-            var animController = ZalvinorAvatarsManager.getInstance().GetLocalPlayer().GetComponent<ZalvinorAvatarLocal>();
-            animController.ThrowAwayItem();
+            var localAvatar = ZalvinorAvatarsManager.getInstance().GetLocalPlayer().GetComponent<ZalvinorAvatarLocal>();
+            localAvatar.ThrowAwayItem();
             RelaseItem(false);
         };
         _cfgButton.clicked += async () => 
@@ -425,9 +425,9 @@ public class ZalvinorUIViewPlay : ZalvinorUIViewBase
         await _vivoxManager.StopVoiceChatAsync();
         Debug.Log("vivox leaved.");
 
-        var gsd = ZalvinorAvatarsManager.getInstance();
-        gsd.DisconnectServer();
-        gsd.RemoveLocalPlayer();
+        var avatarsManager = ZalvinorAvatarsManager.getInstance();
+        avatarsManager.DisconnectServer();
+        avatarsManager.RemoveLocalPlayer();
 
         _messageLog.Clear();
         _messages.Clear();
@@ -453,11 +453,11 @@ public class ZalvinorUIViewPlay : ZalvinorUIViewBase
     }
     public void OnRecieveMessage(GameObject sender, string message)
     {
-        var avatarAccsesor = sender.GetComponent<IZalvinorAvatarBase>();
-        if (avatarAccsesor == null) { return; }
-        var ch = avatarAccsesor.GetPlayerName();
-        var col = avatarAccsesor.IsLocalPlayer() ? Color.cyan : Color.yellow;
-        var icon = avatarAccsesor.GetAvatarImage();
+        var avatar = sender.GetComponent<IZalvinorAvatarBase>();
+        if (avatar == null) { return; }
+        var playerName = avatar.GetPlayerName();
+        var color = avatar.IsLocalPlayer() ? Color.cyan : Color.yellow;
+        var icon = avatar.GetAvatarImage();
 
         var container = new VisualElement();
         container.style.flexDirection = FlexDirection.Row;
@@ -474,9 +474,9 @@ public class ZalvinorUIViewPlay : ZalvinorUIViewBase
         textContainer.style.flexGrow = 1;
         textContainer.style.minWidth = 0;
 
-        var nameLabel = new Label(ch);
+        var nameLabel = new Label(playerName);
         nameLabel.AddToClassList("player-name");
-        nameLabel.style.color = col;
+        nameLabel.style.color = color;
         nameLabel.style.fontSize = _fontSize;
         nameLabel.style.width = StyleKeyword.Auto;              // ShrinkWrap相当
         nameLabel.style.alignSelf = Align.FlexStart;

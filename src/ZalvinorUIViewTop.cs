@@ -76,11 +76,11 @@ public class ZalvinorUIViewTop : ZalvinorUIViewBase
             Application.Quit();
         };
 		// ドロ選択の変更イベント
-        _serverField.RegisterValueChangedCallback(OnQuarityChanged);
+        _serverField.RegisterValueChangedCallback(OnServerChanged);
 
     }
 
-    private void OnQuarityChanged(ChangeEvent<string> evt)
+    private void OnServerChanged(ChangeEvent<string> evt)
     {
         // 接続するサーバーアドレスを保存
         ZalvinorAvatarsManager.getInstance().SetServerUrl(_serverField.value);

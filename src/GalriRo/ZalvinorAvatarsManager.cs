@@ -621,12 +621,12 @@ namespace GalriRo
 
             // ローカルなアバターコンポーネント
             playerObj.AddComponent<ZalvinorAvatarLocal>();
-            var _local = playerObj.GetComponent<ZalvinorAvatarLocal>();
-            _local._playerName = playerName;
-            _local._playerId = playerId;
-            _local._image = image;
-            _local._firstPosition = position;
-            _local._firstRotation = rotation;
+            var local = playerObj.GetComponent<ZalvinorAvatarLocal>();
+            local._playerName = playerName;
+            local._playerId = playerId;
+            local._image = image;
+            local._firstPosition = position;
+            local._firstRotation = rotation;
             playerObj.name = playerId;
 
             // プレイヤー追加
@@ -797,12 +797,12 @@ namespace GalriRo
                     await DownloadVrmFileAsync(vrmFile);
                 }
 
-                Vrm10Instance trimInstance = null;
+                Vrm10Instance vrmInstance = null;
                 if (vrmFile.StartsWith("MyAvatar_"))
                 {
                     // byte形式に変換後、UniVRM10のLoadBytesAsyncでロード
                     var decryptedBytes = ZalvinorUtil.Decrypt(File.ReadAllBytes(vrmFilePath), ZalvinorUtil.GetEncryptionKey());
-                    trimInstance = await Vrm10.LoadBytesAsync(
+                    vrmInstance = await Vrm10.LoadBytesAsync(
                         decryptedBytes,
                         canLoadVrm0X: true,
                         ControlRigGenerationOption.Generate,
@@ -812,20 +812,20 @@ namespace GalriRo
                 else
                 {
                     Debug.Log("LoadPath: " + vrmFilePath);
-                    trimInstance= await Vrm10.LoadPathAsync(vrmFilePath, 
+                    vrmInstance= await Vrm10.LoadPathAsync(vrmFilePath, 
                         canLoadVrm0X: true,
                         ControlRigGenerationOption.Generate, 
                         true);
                 }
 
-                if (trimInstance != null)
+                if (vrmInstance != null)
                 {
                     // インスタンスの色を調整（キャッシュではなくインスタンスに対して調整）
-                    AdjustMToonShadeColor(trimInstance.gameObject, new Color(0.5f, 0.5f, 0.5f, 1f), new Color(0.75f, 0.75f, 0.75f, 1f));
+                    AdjustMToonShadeColor(vrmInstance.gameObject, new Color(0.5f, 0.5f, 0.5f, 1f), new Color(0.75f, 0.75f, 0.75f, 1f));
                     // オフスクリーンでもスキニングを継続して肩回りのはみ出しを防ぐ
-                    EnableSkinnedMeshUpdateWhenOffscreen(trimInstance.gameObject);
+                    EnableSkinnedMeshUpdateWhenOffscreen(vrmInstance.gameObject);
 
-                    return trimInstance.gameObject;
+                    return vrmInstance.gameObject;
                 }
                 else
                 {
