@@ -63,9 +63,7 @@ public sealed class VivoxTokenProvider : IVivoxTokenProvider
             }
             else
             {
-                string result = webRequest.downloadHandler.text;
-                return result;
-
+                return webRequest.downloadHandler.text;
             }
         }
     }
@@ -102,9 +100,7 @@ public sealed class VivoxTokenProvider : IVivoxTokenProvider
             }
             else
             {
-                string result = webRequest.downloadHandler.text;
-                return result;
-
+                return webRequest.downloadHandler.text;
             }
         }
     }

@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class ZalvinorItemBonfire : ZalvinorItem
     {
-        float _flameSize = 0.2f;
+        float _flameSize = FIRE_INIT;
         ParticleSystem _fire;
 
         const float FIRE_MIN = 0.0001f;

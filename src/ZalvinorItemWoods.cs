@@ -26,7 +26,7 @@ public class ZalvinorItemWoods : ZalvinorItem
         _meshRenderers = GetComponentsInChildren<MeshRenderer>();
         _colliders = GetComponentsInChildren<Collider>();
 
-        _outlineMaterial = Resources.Load<Material>("ZalvinorOutline"); ;
+        _outlineMaterial = Resources.Load<Material>("ZalvinorOutline");
         _rend = GetComponent<Renderer>();
         _originalMaterials = _rend.materials;
     }

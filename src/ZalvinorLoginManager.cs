@@ -203,8 +203,7 @@ private async Task<AuthToken> RequestTokenAsync()
             // JSON解析
             try
             {
-                var tokens = JsonUtility.FromJson<AuthToken>(res);
-                return tokens;
+                return JsonUtility.FromJson<AuthToken>(res);
             }
             catch (Exception ex)
             {

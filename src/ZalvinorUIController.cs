@@ -319,7 +319,7 @@ public class ZalvinorUIController : MonoBehaviour
         // 引数でカメラ切り替えを指定
         switch (changeCam)
         {
-            case ChangeCam.Toggle:   isTopView = (isTopView) ? false : true; break;
+            case ChangeCam.Toggle:   isTopView = !isTopView; break;
             case ChangeCam.TopCamera:  isTopView = true;  break;
             case ChangeCam.FpsCamera:  isTopView = false; break;
         }
@@ -355,8 +355,7 @@ public class ZalvinorUIController : MonoBehaviour
     //=========================================================================
     public ZalvinorCameraFps GetCameraFps()
     {
-        var fpsCamera = _fpsCamera.GetComponent<ZalvinorCameraFps>();
-        return fpsCamera;
+        return _fpsCamera.GetComponent<ZalvinorCameraFps>();
     }
 
     //=========================================================================

@@ -330,7 +330,7 @@ public class ZalvinorUIViewPlay : ZalvinorUIViewBase
             if (_messageField.panel?.focusController.focusedElement == _messageField)
             {
                 var rect = _messageField.worldBound; // AbsoluteRect
-                float x = rect.xMin + 0f;
+                float x = rect.xMin;
                 float y = Screen.height - 200;
                 var xy = new Vector2(x, y);
                 Keyboard.current.SetIMECursorPosition(xy);

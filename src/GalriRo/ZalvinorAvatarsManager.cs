@@ -306,7 +306,7 @@ namespace GalriRo
             const float intervalMaxSec = 60.0f; // 最大送信間隔（秒）
             _timeSinceLastSend += Time.deltaTime;
 
-            if (_beforeLocation.HasValue && _beforeLocation != null)
+            if (_beforeLocation.HasValue)
             {
                 // 前回の送信情報と比較して、変化が少ない場合は送信しない
                 Vector3 position2 = new Vector3(_beforeLocation.Value.PositionX, _beforeLocation.Value.PositionY, _beforeLocation.Value.PositionZ);
@@ -617,7 +617,7 @@ namespace GalriRo
             }
 
             // 顔画像を取得（中身はPNGファイル）
-            var image = VrmThumbnailFixedExtractor.LoadTextureFromPng(Path.Combine(getInstance().GetCachePath(), prefabName + ".png"));;
+            var image = VrmThumbnailFixedExtractor.LoadTextureFromPng(Path.Combine(getInstance().GetCachePath(), prefabName + ".png"));
 
             // ローカルなアバターコンポーネント
             playerObj.AddComponent<ZalvinorAvatarLocal>();
@@ -740,8 +740,7 @@ namespace GalriRo
             {
                 return;
             }
-            float stoke = bonfire.GetFlameSize();
-            SendStoke(stoke);
+            SendStoke(bonfire.GetFlameSize());
         }
 
         // プレイヤーを取得
