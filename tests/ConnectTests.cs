@@ -98,8 +98,8 @@ public class ConnectTests(ServerProcess server)
         using var player = new PlayerProcess(server: server);
         player.Send("set Server https://localhost:7114");
         player.Send("click " + button);
-        var screen = player.WaitForScreen("MainUI(Clone)", 60);
-        Assert.Contains("choices=[My Avatar | Sample ", screen);
+        // The own avatar's name is asked for after the main screen shows, so the list fills a little later.
+        player.WaitForScreen("choices=[My Avatar | Sample ", 60);
         Assert.Single(Directory.GetFiles(Path.Combine(player.DataFolder, "CacheAvatars"), "MyAvatar_*.dat"));
         player.Send("click ExitButton");
         player.WaitForScreen("TopUI(Clone)");
